@@ -1,0 +1,41 @@
+using RhinoBanana.Adapters.Web;
+using RhinoBanana.Adapters.Web.Views.Services;
+
+namespace RhinoBanana.Adapters.Web.Views;
+
+internal static class CaptureTargetRequestParser
+{
+    private static readonly ViewCaptureInputParser InputParser = new();
+
+    /// <summary>
+    /// When a targetId is given it takes precedence and must parse; otherwise name and type are
+    /// optional and the method always succeeds, leaving the host object id empty.
+    /// </summary>
+    internal static bool TryParse(
+        string rawPath,
+        out CaptureTargetRequest request,
+        out string error)
+    {
+        if (QueryStringParser.TryGet(rawPath, "targetId", out var targetIdRaw))
+        {
+            if (!CaptureTargetIdCodec.TryParse(targetIdRaw, out var name, out var view, out var hostObjectId))
+            {
+                request = default;
+                error = "Invalid capture target id.";
+                return false;
+            }
+
+            request = new CaptureTargetRequest(name, view, hostObjectId);
+            error = string.Empty;
+            return true;
+        }
+
+        var specName = QueryStringParser.TryGet(rawPath, "name", out var nameRaw) ? nameRaw : null;
+        var view2 = InputParser.ParseViewSelection(
+            QueryStringParser.TryGet(rawPath, "type", out var typeRaw) ? typeRaw : null);
+
+        request = new CaptureTargetRequest(specName, view2, string.Empty);
+        error = string.Empty;
+        return true;
+    }
+}

@@ -1,0 +1,48 @@
+using System;
+using Eto.Forms;
+using Rhino;
+using Rhino.Commands;
+using Rhino.Geometry;
+using Rhino.Input.Custom;
+using RhinoBanana.Utils;
+using RhinoBanana.Services.Config;
+
+namespace RhinoBanana.Commands
+{
+    /// <summary>
+    /// Reports Success when either the panel or the browser fallback opens.
+    /// </summary>
+    public class RhinoBananaCommand : Command
+    {
+        public override string EnglishName => "RhinoBanana";
+
+        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+        {
+            // Open RhinoBanana panel immediately
+            try
+            {
+                // The server must be running before the panel opens; if starting it throws, the
+                // browser fallback is tried.
+                var _ = RhinoBananaPlugIn.Instance.GetOrStartWebUiServer();
+                Rhino.UI.Panels.OpenPanel(typeof(RhinoBanana.UI.RhinoBananaPanel));
+                RhinoApp.WriteLine("RhinoBanana: panel opened.");
+                return Result.Success;
+            }
+            catch (Exception ex)
+            {
+                // The fallback restarts or reuses the server; if it also fails, the original
+                // exception's message is reported, not this one.
+                try
+                {
+                    var (_, ui) = RhinoBananaPlugIn.Instance.GetOrStartWebUiServer();
+                    RhinoBanana.Utils.Browser.Open(ui);
+                    RhinoApp.WriteLine($"RhinoBanana: Web UI opened in browser at {ui}");
+                    return Result.Success;
+                }
+                catch { }
+                RhinoApp.WriteLine($"RhinoBanana: failed to open Web UI: {ex.Message}");
+                return Result.Failure;
+            }
+        }
+    }
+}
