@@ -1,0 +1,1 @@
+namespace SixLabors.ImageSharp.Drawing.Processing { }
