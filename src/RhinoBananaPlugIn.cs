@@ -10,6 +10,7 @@ using RhinoBanana.Services;
 using Rhino;
 using Rhino.PlugIns;
 using Rhino.UI;
+using SimpleWebServer = RhinoBanana.Adapters.Web.SimpleWebServer;
 
 namespace RhinoBanana
 {

@@ -5,7 +5,7 @@ using Rhino.Commands;
 using Rhino.Geometry;
 using Rhino.Input.Custom;
 using RhinoBanana.Utils;
-using RhinoBanana.Services.Config;
+using Command = Rhino.Commands.Command;
 
 namespace RhinoBanana.Commands
 {
@@ -24,7 +24,7 @@ namespace RhinoBanana.Commands
                 // The server must be running before the panel opens; if starting it throws, the
                 // browser fallback is tried.
                 var _ = RhinoBananaPlugIn.Instance.GetOrStartWebUiServer();
-                Rhino.UI.Panels.OpenPanel(typeof(RhinoBanana.UI.RhinoBananaPanel));
+                Rhino.UI.Panels.OpenPanel(typeof(RhinoBanana.Adapters.RhinoHost.RhinoBananaPanel));
                 RhinoApp.WriteLine("RhinoBanana: panel opened.");
                 return Result.Success;
             }

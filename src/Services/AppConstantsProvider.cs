@@ -14,12 +14,12 @@ namespace RhinoBanana.Services
     {
         internal const string FileName = "rhinobanana.constants.json";
         private static readonly object Gate = new();
-        private static AppConstants _current = AppContracts.CreateDefaultAppConstants();
+        private static Domain.Models.AppConstants _current = AppContracts.CreateDefaultAppConstants();
         private static bool _initialized;
 
-        internal static AppConstants Current => _current;
+        internal static Domain.Models.AppConstants Current => _current;
 
-        internal static AppConstants InitializeFromWebRoots(params string[] roots)
+        internal static Domain.Models.AppConstants InitializeFromWebRoots(params string[] roots)
         {
             // Fast path without the lock; the check is repeated inside the lock so only one caller
             // loads the file.
@@ -51,7 +51,7 @@ namespace RhinoBanana.Services
         /// Roots are tried in order, and within each root the root folder before its public
         /// subfolder; the first readable file wins.
         /// </summary>
-        private static AppConstants? TryLoadFromWebRoots(string[] roots)
+        private static Domain.Models.AppConstants? TryLoadFromWebRoots(string[] roots)
         {
             foreach (var root in roots)
             {
@@ -88,7 +88,7 @@ namespace RhinoBanana.Services
         /// Any read or parse error yields null, so a bad file silently falls through to the next
         /// candidate or to defaults.
         /// </summary>
-        private static AppConstants? TryLoadFromFile(string path)
+        private static Domain.Models.AppConstants? TryLoadFromFile(string path)
         {
             try
             {
@@ -118,7 +118,7 @@ namespace RhinoBanana.Services
         /// agree even if the file names other paths. Nothing is set when the routes section is
         /// missing.
         /// </summary>
-        private static void ApplyCanonicalApiRoutes(AppConstants constants)
+        private static void ApplyCanonicalApiRoutes(Domain.Models.AppConstants constants)
         {
             if (constants.WebServer?.Api?.Routes == null)
             {

@@ -75,7 +75,7 @@ internal static class PluginUpdateCoordinator
                 "error",
                 "Unable to stage updater binary.",
                 stageError,
-                attributes: new { failureCategory = ClassifyUpdaterStageFailure(stageError) });
+                metadata: new { failureCategory = ClassifyUpdaterStageFailure(stageError) });
             return new ScheduleResult
             {
                 Success = false,
@@ -498,7 +498,7 @@ internal static class PluginUpdateCoordinator
                 "error",
                 "Unable to stage updater binary during shutdown.",
                 stageError,
-                attributes: new { failureCategory = ClassifyUpdaterStageFailure(stageError), duringShutdown = true });
+                metadata: new { failureCategory = ClassifyUpdaterStageFailure(stageError), duringShutdown = true });
             RhinoApp.WriteLine($"RhinoBanana updater: unable to stage updater binary: {stageError}");
             return;
         }
@@ -560,7 +560,7 @@ internal static class PluginUpdateCoordinator
                 "error",
                 "Failed launching updater process.",
                 ex.ToString(),
-                attributes: new { failureCategory = ClassifyUpdaterLaunchFailure(ex), processError, duringShutdown = true });
+                metadata: new { failureCategory = ClassifyUpdaterLaunchFailure(ex), processError, duringShutdown = true });
             RhinoApp.WriteLine($"RhinoBanana updater: failed launching updater process: {ex.Message}");
         }
     }
@@ -584,7 +584,7 @@ internal static class PluginUpdateCoordinator
     /// </summary>
     internal static string ClassifyUpdaterStageFailure(string? error) =>
         (error ?? string.Empty).IndexOf(
-            "Bundled updater binary not found.",
+            "Bundled updater not found.",
             StringComparison.OrdinalIgnoreCase) >= 0
                 ? "missing-binary"
                 : "staging-failed";
@@ -623,7 +623,7 @@ internal static class PluginUpdateCoordinator
                         "plugin-update:result",
                         "info",
                         $"RhinoBanana updated successfully to {result.InstalledVersion ?? "latest"}.",
-                        attributes: new { installedVersion = result.InstalledVersion, success = true });
+                        metadata: new { installedVersion = result.InstalledVersion, success = true });
                     SetPendingUpdateNotification(new PendingUpdateNotification
                     {
                         Success = true,
@@ -641,7 +641,7 @@ internal static class PluginUpdateCoordinator
                         "error",
                         "RhinoBanana update failed.",
                         failureDetail,
-                        attributes: new { installedVersion = result.InstalledVersion, success = false });
+                        metadata: new { installedVersion = result.InstalledVersion, success = false });
                     SetPendingUpdateNotification(new PendingUpdateNotification
                     {
                         Success = false,
@@ -789,7 +789,7 @@ internal static class PluginUpdateCoordinator
             spool.AppendUpdaterLaunchIncident(
                 requestId,
                 UpdaterLaunchDiagnostics.Create(
-                    launchStage: "process_start",
+                    stage: "process_start",
                     launchMode: launchMode,
                     exception: startCallError,
                     stagedBinaryExists: stagedBinaryExists,

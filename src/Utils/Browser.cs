@@ -48,4 +48,28 @@ public static class Browser
             catch { }
         }
     }
+
+    /// <summary>
+    /// Show a file in the platform's file manager: selected in Explorer or Finder, or its
+    /// containing folder opened through xdg-open elsewhere.
+    /// </summary>
+    public static void Reveal(string filePath)
+    {
+        try
+        {
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{filePath}\"") { UseShellExecute = false });
+            }
+            else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
+            {
+                Process.Start("open", new[] { "-R", filePath });
+            }
+            else
+            {
+                Process.Start("xdg-open", new[] { System.IO.Path.GetDirectoryName(filePath) ?? filePath });
+            }
+        }
+        catch { }
+    }
 }

@@ -8,6 +8,8 @@ using Rhino.Commands;
 using RhinoBanana.Adapters.Platform;
 using Rhino.UI;
 using RhinoBanana.Domain.Contracts.Generated;
+using Browser = RhinoBanana.Utils.Browser;
+using Command = Rhino.Commands.Command;
 
 namespace RhinoBanana.Adapters.RhinoHost
 {

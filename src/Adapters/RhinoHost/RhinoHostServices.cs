@@ -5,7 +5,7 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
 using RhinoBanana.Adapters.Platform;
-using RhinoBanana.Adapters.Rhino;
+using Browser = RhinoBanana.Utils.Browser;
 using RhinoBanana.Adapters.Web.Api;
 using RhinoBanana.Domain.Contracts.Generated;
 

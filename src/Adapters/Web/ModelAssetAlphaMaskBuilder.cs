@@ -9,7 +9,6 @@ using Rhino;
 using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Render;
-using RhinoBanana.Setup;
 
 namespace RhinoBanana.Adapters.Web;
 

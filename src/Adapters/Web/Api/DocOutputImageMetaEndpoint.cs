@@ -111,7 +111,7 @@ internal sealed class DocOutputImageMetaEndpoint : ApiEndpointBase
       try
       {
         // Identify reads headers only, so large images are not fully decoded.
-        ImageInfo info = SixLabors.ImageSharp.Image.Identify(full);
+        IImageInfo info = SixLabors.ImageSharp.Image.Identify(full);
         if (info != null)
         {
           width = info.Width;

@@ -1,4 +1,3 @@
-using RhinoBanana.Json;
 
 namespace RhinoBanana.Adapters.Web.Api;
 

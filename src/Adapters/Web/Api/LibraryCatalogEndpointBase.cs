@@ -80,19 +80,19 @@ internal abstract class LibraryCatalogEndpointBase<TActionRequest> : ApiEndpoint
     /// and returns a JSON envelope; failures come back as an error envelope, never as an exception.
     /// </summary>
     protected static async Task<byte[]> InstallLibraryFromStorageJsonAsync<TManifest>(
-        string slot,
-        string storageBucket,
+        string assetPrefix,
+        string bucketUrl,
         string idToken,
-        Func<byte[], (bool Success, TManifest? Manifest, string? Error)> installFromArchiveBytes,
-        Func<TManifest, string?> selectManifestVersion,
-        Func<TManifest, int> selectAssetCount,
-        Func<string, string?, string, string, int, object> buildSuccessPayload,
-        string resolveLatestReleaseFallbackMessage,
-        string installFallbackMessage,
+        Func<byte[], (bool Success, TManifest? Manifest, string? Error)> archiveInstaller,
+        Func<TManifest, string?> getPackVersion,
+        Func<TManifest, int> getAssetCount,
+        Func<string, string?, string, string, int, object> buildSuccessData,
+        string missingReleaseMessageFallback,
+        string installFailureFallback,
         CancellationToken token)
         where TManifest : class
     {
-        var bucket = (storageBucket ?? "").Trim();
+        var bucket = (bucketUrl ?? "").Trim();
         var idToken2 = (idToken ?? "").Trim();
         // Credentials are trimmed first, so whitespace-only values count as missing.
         if (string.IsNullOrWhiteSpace(bucket) || string.IsNullOrWhiteSpace(idToken2))
@@ -108,36 +108,36 @@ internal abstract class LibraryCatalogEndpointBase<TActionRequest> : ApiEndpoint
         var archiveMaxBytes = Math.Max(RhinoBanana.Services.AppConstantsProvider.Current.WebServer.MaxInboundBytes,
             MaxLibraryArchiveBytes);
         var latest = await resolver.DownloadLatestArchiveAsync(
-                slot,
+                assetPrefix,
                 bucket,
                 idToken2,
                 MaxLatestMetadataBytes,
                 archiveMaxBytes,
                 token)
             .ConfigureAwait(false);
-        if (!latest.Success)
+        if (!latest.Ok)
         {
             return JsonErrorEnvelopeBytes(
                 "resolve_latest_release_failed",
-                latest.Error ?? resolveLatestReleaseFallbackMessage);
+                latest.Error ?? missingReleaseMessageFallback);
         }
 
-        var install = installFromArchiveBytes(latest.Archive);
+        var install = archiveInstaller(latest.ArchiveBytes);
         if (!install.Success)
         {
             return JsonErrorEnvelopeBytes(
                 "install_failed",
-                install.Error ?? installFallbackMessage);
+                install.Error ?? installFailureFallback);
         }
 
         // A successful install is assumed to come with a manifest.
         var selectedManifest = install.Manifest!;
-        var version = (selectManifestVersion(selectedManifest) ?? "").Trim();
+        var version = (getPackVersion(selectedManifest) ?? "").Trim();
         var resolvedVersion = version;
-        var assetCount = selectAssetCount(selectedManifest);
+        var assetCount = getAssetCount(selectedManifest);
         // Resolved and manifest versions are currently the same trimmed string, and both are
         // passed.
-        var successPayload = buildSuccessPayload(resolvedVersion, version, latest.ApiVersion, latest.Build, assetCount);
+        var successPayload = buildSuccessData(resolvedVersion, version, latest.Version, latest.Path, assetCount);
         return JsonDataEnvelopeBytes(successPayload);
     }
 
@@ -150,7 +150,7 @@ internal abstract class LibraryCatalogEndpointBase<TActionRequest> : ApiEndpoint
         HttpRequest request,
         CancellationToken token,
         Func<string, (bool ok, string absolutePath)> tryResolveAppRelativePath,
-        Func<(bool ok, string rootPath)> tryGetLibraryRootPath,
+        Func<(bool ok, string rootPath)> tryGetAssetsRoot,
         Func<string, bool> isAllowedContentType)
     {
         var hasPath = QueryStringParser.TryGet(request.RawPath, "path", out var requestedPath);
@@ -174,7 +174,7 @@ internal abstract class LibraryCatalogEndpointBase<TActionRequest> : ApiEndpoint
             return;
         }
 
-        var libraryRoot = tryGetLibraryRootPath();
+        var libraryRoot = tryGetAssetsRoot();
         // A missing library root is a server fault, so it returns 500 instead of 404.
         if (!libraryRoot.ok || string.IsNullOrWhiteSpace(libraryRoot.rootPath))
         {

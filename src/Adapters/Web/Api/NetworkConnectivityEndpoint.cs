@@ -22,12 +22,19 @@ internal sealed class NetworkConnectivityEndpoint : ApiEndpointBase
         Timeout = System.TimeSpan.FromSeconds(8)
     };
 
-    private static readonly string[] ProbeHosts = new[]
+    private static readonly string[] GoogleProbeHosts = new[]
     {
         "storage.googleapis.com",
         "firebasestorage.googleapis.com",
         "www.googleapis.com"
     };
+
+    /// <summary>
+    /// With RHINOBANANA_STORAGE_URL set, only that storage origin is probed.
+    /// </summary>
+    private static string[] ProbeHosts => LibraryInstall.FirebaseStorageMediaUriBuilder.ConfiguredStorageOrigin is { } origin
+        ? new[] { origin.Authority }
+        : GoogleProbeHosts;
 
     protected override async System.Threading.Tasks.Task HandleCoreAsync(System.IO.Stream stream, HttpRequest request, System.Threading.CancellationToken token)
     {
@@ -75,7 +82,7 @@ internal sealed class NetworkConnectivityEndpoint : ApiEndpointBase
 
     private static async System.Threading.Tasks.Task<ConnectivityCheckResult> ProbeHostAsync(string host, System.Threading.CancellationToken token)
     {
-        var uri = new System.Uri($"https://{host}/");
+        var uri = LibraryInstall.FirebaseStorageMediaUriBuilder.ConfiguredStorageOrigin ?? new System.Uri($"https://{host}/");
 
         try
         {

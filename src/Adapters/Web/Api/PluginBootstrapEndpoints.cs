@@ -1,4 +1,3 @@
-using RhinoBanana.Json;
 using RhinoBanana.Services;
 
 namespace RhinoBanana.Adapters.Web.Api;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using RhinoBanana.Adapters.Web.Infrastructure;
 using RhinoBanana.Domain.Contracts.Generated;
 using RhinoBanana.Services;
 

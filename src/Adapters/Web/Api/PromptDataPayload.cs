@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
+using RhinoBanana.Domain.Contracts.Generated;
 
 
 namespace RhinoBanana.Adapters.Web.Api

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using RhinoBanana.Adapters.Web.Api.PromptImageCache;
-using RhinoBanana.Adapters.Web.Infrastructure;
 using RhinoBanana.Domain.Contracts.Generated;
 using RhinoBanana.Services;
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using RhinoBanana.Adapters.Storage;
-using RhinoBanana.Adapters.Web.Infrastructure;
 using RhinoBanana.Adapters.RhinoHost;
 using RhinoBanana.Domain.Contracts.Generated;
 using RhinoBanana.Services;

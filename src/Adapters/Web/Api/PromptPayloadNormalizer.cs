@@ -55,7 +55,7 @@ internal static class PromptPayloadNormalizer
             return null;
         }
 
-        PromptDataPayload inputData = input.Data ?? new PromptDataPayload();
+        Domain.Contracts.Generated.PromptDataPayload inputData = input.Data ?? new Domain.Contracts.Generated.PromptDataPayload();
         string text = inputData.Text ?? string.Empty;
         string promptType = NormalizePromptType(inputData.PromptType);
         bool includeMatPreview = inputData.IncludeMatPreview ?? false;
@@ -82,7 +82,7 @@ internal static class PromptPayloadNormalizer
             Id = id,
             Title = title,
             SavedAt = savedAt,
-            Data = new PromptDataPayload
+            Data = new Domain.Contracts.Generated.PromptDataPayload
             {
                 Text = text,
                 PromptType = promptType,

@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Text.Json;
+using RhinoBanana.Domain.Contracts.Generated;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
@@ -18,15 +19,6 @@ namespace RhinoBanana.Services.WebServer.Api;
 /// </summary>
 internal sealed class DocOutputDirEndpoint : IApiEndpoint
 {
-    /// <summary>
-    /// Body of the POST that sets the folder; a missing or null outputDir clears the stored
-    /// setting.
-    /// </summary>
-    private sealed class SetOutputDirRequest
-    {
-        [JsonPropertyName("outputDir")] public string OutputDir { get; set; }
-    }
-
     public bool Matches(HttpRequest request)
     {
         var routes = AppConstantsProvider.Current.WebServer.Api.Routes;
@@ -65,7 +57,7 @@ internal sealed class DocOutputDirEndpoint : IApiEndpoint
                     var bytes = await HttpRequestBodyReader.ReadAsync(stream, request.Headers, maxRequestBytes, token).ConfigureAwait(false);
                     // A "null" JSON body gives a null body object, which is treated the same as an
                     // empty folder.
-                    var body = JsonSerializer.Deserialize<SetOutputDirRequest>(bytes);
+                    var body = JsonSerializer.Deserialize<SetDocOutputDirRequest>(bytes);
                     var json = await SetDocOutputDirJsonAsync(body?.OutputDir, token).ConfigureAwait(false);
                     await HttpResponseWriter.WriteResponseAsync(stream, 200, "OK", json,
                         "application/json; charset=utf-8").ConfigureAwait(false);
@@ -125,7 +117,7 @@ internal sealed class DocOutputDirEndpoint : IApiEndpoint
                 if (doc != null)
                     try
                     {
-                        var key = AppConstantsProvider.Current.Rhino.DocKeys.OutputDir;
+                        var key = RhinoBanana.Adapters.RhinoHost.RhinoHostConstants.DocKeys.OutputDir;
                         lightDir = doc.Strings.GetValue(key) ?? string.Empty;
                     }
                     catch
@@ -198,7 +190,7 @@ internal sealed class DocOutputDirEndpoint : IApiEndpoint
 
                 try
                 {
-                    var key = AppConstantsProvider.Current.Rhino.DocKeys.OutputDir;
+                    var key = RhinoBanana.Adapters.RhinoHost.RhinoHostConstants.DocKeys.OutputDir;
                     // An empty or blank folder clears the setting instead of creating a directory.
                     if (string.IsNullOrWhiteSpace(normalized))
                     {
@@ -252,7 +244,7 @@ internal sealed class DocOutputDirEndpoint : IApiEndpoint
 
                 var dlg = new SelectFolderDialog {Title = "Select RhinoBanana output folder"};
 
-                var currentKey = AppConstantsProvider.Current.Rhino.DocKeys.OutputDir;
+                var currentKey = RhinoBanana.Adapters.RhinoHost.RhinoHostConstants.DocKeys.OutputDir;
                 var current = doc.Strings.GetValue(currentKey) ?? string.Empty;
                 // The dialog starts in the current folder only when that folder still exists.
                 if (!string.IsNullOrWhiteSpace(current) && Directory.Exists(current))

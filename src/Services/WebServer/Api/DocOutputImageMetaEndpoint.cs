@@ -160,7 +160,7 @@ internal sealed class DocOutputImageMetaEndpoint : IApiEndpoint
             try
             {
                 var doc = RhinoDoc.ActiveDoc;
-                var key = AppConstantsProvider.Current.Rhino.DocKeys.OutputDir;
+                var key = RhinoBanana.Adapters.RhinoHost.RhinoHostConstants.DocKeys.OutputDir;
                 var v = doc?.Strings.GetValue(key) ?? string.Empty;
                 tcs.SetResult(v);
             }

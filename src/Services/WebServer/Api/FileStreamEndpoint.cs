@@ -101,7 +101,7 @@ internal sealed class FileStreamEndpoint : IApiEndpoint
             try
             {
                 var doc = RhinoDoc.ActiveDoc;
-                string key = AppConstantsProvider.Current.Rhino.DocKeys.OutputDir;
+                string key = RhinoBanana.Adapters.RhinoHost.RhinoHostConstants.DocKeys.OutputDir;
                 tcs.SetResult(doc?.Strings.GetValue(key) ?? string.Empty);
             }
             catch (Exception ex)

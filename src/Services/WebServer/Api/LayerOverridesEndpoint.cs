@@ -1,4 +1,5 @@
 using System.Text.Json;
+using RhinoBanana.Domain.Contracts.Generated;
 using System.Text.Json.Serialization;
 using Rhino;
 
@@ -75,7 +76,7 @@ internal sealed class LayerOverridesEndpoint : IApiEndpoint
                 var doc = RhinoDoc.ActiveDoc;
                 if (doc is not null)
                 {
-                    string key = AppConstantsProvider.Current.Rhino.DocKeys.LayerOverrides;
+                    string key = RhinoBanana.Adapters.RhinoHost.RhinoHostConstants.DocKeys.LayerOverrides;
                     string raw = doc.Strings.GetValue(key) ?? string.Empty;
                     if (!string.IsNullOrWhiteSpace(raw))
                     {
@@ -134,7 +135,7 @@ internal sealed class LayerOverridesEndpoint : IApiEndpoint
                 var normalizedOverrides = NormalizeOverrides(overrides);
                 var normalizedLayerHints = NormalizeLayerHints(layerHints);
 
-                string key = AppConstantsProvider.Current.Rhino.DocKeys.LayerOverrides;
+                string key = RhinoBanana.Adapters.RhinoHost.RhinoHostConstants.DocKeys.LayerOverrides;
                 var payload = new LayerOverridesPayload
                 {
                     Overrides = normalizedOverrides,
@@ -293,15 +294,6 @@ internal sealed class LayerOverridesEndpoint : IApiEndpoint
 
         [JsonPropertyName("layerHints")]
         public Dictionary<string, LayerHintConfig>? LayerHints { get; set; }
-    }
-
-    private sealed class LayerHintConfig
-    {
-        [JsonPropertyName("include")]
-        public bool? Include { get; set; }
-
-        [JsonPropertyName("mode")]
-        public string? Mode { get; set; }
     }
 
     private sealed class LayerOverridesPayload

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using RhinoBanana.Domain.Contracts.Generated;
 using Rhino;
 using RhinoBanana.Utils;
 
@@ -26,7 +27,7 @@ internal sealed class OpenFileEndpoint : IApiEndpoint
         {
             int maxInboundBytes = AppConstantsProvider.Current.WebServer.MaxInboundBytes;
             byte[] body = await HttpRequestBodyReader.ReadAsync(stream, request.Headers, maxInboundBytes, token).ConfigureAwait(false);
-            var payload = JsonSerializer.Deserialize<OpenFileRequest>(body);
+            var payload = JsonSerializer.Deserialize<FileCommandRequest>(body);
             // "path" takes precedence over "file" when both are sent.
             string? requestedPath = payload?.Path ?? payload?.File;
             byte[] json = await OpenFileJsonAsync(requestedPath, token).ConfigureAwait(false);
@@ -185,7 +186,7 @@ internal sealed class OpenFileEndpoint : IApiEndpoint
             try
             {
                 var doc = RhinoDoc.ActiveDoc;
-                string key = AppConstantsProvider.Current.Rhino.DocKeys.OutputDir;
+                string key = RhinoBanana.Adapters.RhinoHost.RhinoHostConstants.DocKeys.OutputDir;
                 tcs.SetResult(doc?.Strings.GetValue(key) ?? string.Empty);
             }
             catch (Exception ex)
@@ -196,12 +197,4 @@ internal sealed class OpenFileEndpoint : IApiEndpoint
         return tcs.Task;
     }
 
-    private sealed class OpenFileRequest
-    {
-        [System.Text.Json.Serialization.JsonPropertyName("path")]
-        public string? Path { get; set; }
-
-        [System.Text.Json.Serialization.JsonPropertyName("file")]
-        public string? File { get; set; }
-    }
 }

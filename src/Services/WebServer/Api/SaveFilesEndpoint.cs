@@ -80,7 +80,7 @@ namespace RhinoBanana.Services.WebServer.Api
                 try
                 {
                     var doc = Rhino.RhinoDoc.ActiveDoc;
-                    string docKey = AppConstantsProvider.Current.Rhino.DocKeys.OutputDir;
+                    string docKey = RhinoBanana.Adapters.RhinoHost.RhinoHostConstants.DocKeys.OutputDir;
                     outputDir = doc?.Strings.GetValue(docKey) ?? string.Empty;
                     uiTcs.SetResult(outputDir);
                 }

@@ -183,7 +183,7 @@ namespace RhinoBanana.Adapters.Web.Api.LibraryInstall
       // Each path segment is escaped on its own so the slashes survive, unlike the media builder,
       // which escapes the whole path as one value.
       var escapedPath = string.Join("/", normalized.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Select(Uri.EscapeDataString));
-      return new Uri(("https://storage.googleapis.com/" + escapedBucket + "/" + escapedPath));
+      return new Uri(((FirebaseStorageMediaUriBuilder.ConfiguredStorageOrigin?.ToString() ?? "https://storage.googleapis.com/") + escapedBucket + "/" + escapedPath));
     }
 
     private static string NormalizeBucket(string raw)

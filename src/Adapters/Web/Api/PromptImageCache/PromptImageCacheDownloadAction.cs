@@ -47,14 +47,15 @@ internal sealed class PromptImageCacheDownloadAction : IPromptImageCacheAction
             return PromptImageCacheActionResult.Fail("Invalid download URL.");
         }
 
-        if (!string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase))
+        var configuredOrigin = LibraryInstall.FirebaseStorageMediaUriBuilder.IsConfiguredStorageOrigin(uri);
+        if (!configuredOrigin && !string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase))
         {
             return PromptImageCacheActionResult.Fail("Download URL must be https.");
         }
 
         // Only the listed storage hosts or their subdomains are accepted, so a request cannot make
         // the plugin fetch from any other server.
-        if (!IsAllowedDownloadHost(uri.Host))
+        if (!configuredOrigin && !IsAllowedDownloadHost(uri.Host))
         {
             return PromptImageCacheActionResult.Fail("Unsupported download host.");
         }
@@ -95,7 +96,7 @@ internal sealed class PromptImageCacheDownloadAction : IPromptImageCacheAction
         }
     }
 
-    private static bool IsAllowedDownloadHost(string host)
+    internal static bool IsAllowedDownloadHost(string host)
     {
         if (string.IsNullOrWhiteSpace(host))
         {

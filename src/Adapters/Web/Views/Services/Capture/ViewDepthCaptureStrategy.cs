@@ -1,5 +1,6 @@
 using Rhino;
 using Rhino.Display;
+using Rhino.DocObjects;
 using RhinoBanana.Adapters.RhinoHost;
 using RhinoBanana.Services;
 

@@ -81,7 +81,7 @@ internal sealed class ViewLayoutBitmapCaptureStrategy : IViewBitmapCaptureStrate
             var bitmapH = Math.Max(1, bitmap.Height);
             // No crop box: layout previews are encoded at full captured size, unlike standard
             // captures which may crop to an aspect ratio.
-            var pngBytes = _imageEncoding.EncodeBitmapToPngWithCrop(bitmap, bitmapW, bitmapH, cropBox: null);
+            var pngBytes = _imageEncoding.EncodeBitmapToPngWithCrop(bitmap, bitmapW, bitmapH, crop: null);
             if (stageSw is not null)
                 encodeMs = stageSw.ElapsedMilliseconds;
             if (totalSw is not null) {

@@ -1,1 +1,0 @@
-namespace SixLabors.ImageSharp.Drawing.Processing { }

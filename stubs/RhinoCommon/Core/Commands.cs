@@ -1,0 +1,104 @@
+// Stand-in for RhinoCommon (Rhino is not rebuilt here): commands, found in a plug-in assembly and run by English name.
+using System.Reflection;
+using Rhino.PlugIns;
+
+namespace Rhino.Commands
+{
+    public enum Result
+    {
+        Success,
+        Cancel,
+        Nothing,
+        Failure,
+    }
+
+    public enum RunMode
+    {
+        Interactive,
+        Scripted,
+    }
+
+    [Flags]
+    public enum Style
+    {
+        Hidden = 1,
+        DoNotRepeat = 2,
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class CommandStyleAttribute : Attribute
+    {
+        public CommandStyleAttribute(Style styles)
+        {
+            Styles = styles;
+        }
+
+        public Style Styles { get; }
+    }
+
+    public abstract class Command
+    {
+        private static readonly object Gate = new();
+        private static readonly Dictionary<string, (PlugIn PlugIn, Command Command)> Registered = new(StringComparer.OrdinalIgnoreCase);
+        private static int _running;
+
+        public abstract string EnglishName { get; }
+
+        protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
+
+        public static bool InCommand() => Volatile.Read(ref _running) > 0;
+
+        internal Result Run(RhinoDoc doc, RunMode mode)
+        {
+            Interlocked.Increment(ref _running);
+            try
+            {
+                return RunCommand(doc, mode);
+            }
+            finally
+            {
+                Interlocked.Decrement(ref _running);
+            }
+        }
+
+        internal static Command? Find(string englishName)
+        {
+            lock (Gate)
+            {
+                return Registered.TryGetValue(englishName, out var entry) ? entry.Command : null;
+            }
+        }
+
+        /// <summary>Creates one instance of every command class in the plug-in's assembly; a second class with a taken name is reported and skipped.</summary>
+        internal static void RegisterAll(PlugIn plugIn)
+        {
+            var types = plugIn.GetType().Assembly.GetTypes()
+                .Where(t => t.IsSubclassOf(typeof(Command)) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null);
+            foreach (var type in types)
+            {
+                var command = (Command)Activator.CreateInstance(type)!;
+                lock (Gate)
+                {
+                    if (Registered.TryGetValue(command.EnglishName, out var existing))
+                    {
+                        RhinoApp.WriteLine($"Command \"{command.EnglishName}\" in {type.FullName} was not registered: {existing.Command.GetType().FullName} already uses that name.");
+                        continue;
+                    }
+
+                    Registered[command.EnglishName] = (plugIn, command);
+                }
+            }
+        }
+
+        internal static void UnregisterAll(PlugIn plugIn)
+        {
+            lock (Gate)
+            {
+                foreach (var name in Registered.Where(e => e.Value.PlugIn == plugIn).Select(e => e.Key).ToList())
+                {
+                    Registered.Remove(name);
+                }
+            }
+        }
+    }
+}

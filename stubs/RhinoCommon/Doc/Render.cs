@@ -1,0 +1,47 @@
+// Stand-in for RhinoCommon (Rhino is not rebuilt here): render materials and texture mappings, kept as plain values.
+using Rhino.DocObjects;
+using Rhino.Geometry;
+
+namespace Rhino.Render;
+
+public class RenderContent
+{
+    public Guid Id { get; } = Guid.NewGuid();
+    public string Name { get; set; } = string.Empty;
+}
+
+public class RenderMaterial : RenderContent
+{
+    private RenderMaterial(Material material)
+    {
+        SimulatedMaterial = material;
+        Name = material.Name;
+    }
+
+    /// <summary>The plain material this render material was made from.</summary>
+    public Material SimulatedMaterial { get; }
+
+    public static RenderMaterial? CreateBasicMaterial(Material material, RhinoDoc doc) =>
+        material is null ? null : new RenderMaterial(material);
+}
+
+public class TextureMapping
+{
+    private TextureMapping(Plane plane, Interval dx, Interval dy, Interval dz, bool capped)
+    {
+        Plane = plane;
+        Dx = dx;
+        Dy = dy;
+        Dz = dz;
+        Capped = capped;
+    }
+
+    public Plane Plane { get; }
+    public Interval Dx { get; }
+    public Interval Dy { get; }
+    public Interval Dz { get; }
+    public bool Capped { get; }
+
+    public static TextureMapping CreateBoxMapping(Plane plane, Interval dx, Interval dy, Interval dz, bool capped) =>
+        new(plane, dx, dy, dz, capped);
+}

@@ -1,0 +1,26 @@
+using RhinoBanana.Adapters.Web;
+using Xunit;
+
+namespace RhinoBanana.Tests;
+
+public class WebServerRulesTests
+{
+    [Fact]
+    public void PathGuard_refuses_paths_that_leave_the_root()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "rb-root");
+        Assert.True(PathGuard.IsWithinRoot(root, Path.Combine(root, "a", "b.png")));
+        Assert.False(PathGuard.IsWithinRoot(root, Path.Combine(root, "..", "other", "b.png")));
+        Assert.False(PathGuard.IsWithinRoot(root, "/etc/passwd"));
+        Assert.False(PathGuard.IsWithinRoot(root, " "));
+    }
+
+    [Fact]
+    public void QueryStringParser_decodes_the_first_exact_key()
+    {
+        Assert.True(QueryStringParser.TryGet("/api/file?path=a%2Fb+c.png&path=x", "path", out var value));
+        Assert.Equal("a/b c.png", value);
+        Assert.False(QueryStringParser.TryGet("/api/file?Path=x", "path", out _));
+        Assert.Equal(7, QueryStringParser.GetIntOrDefault("/x?limit=abc", "limit", 7));
+    }
+}
