@@ -98,12 +98,10 @@ public class RhinoViewport
         DisplayMode = DisplayModeDescription.GetDisplayMode(DisplayModeDescription.ShadedId)!;
     }
 
-    public Guid Id { get; } = Guid.NewGuid();
-
     public string Name { get; set; }
 
     /// <summary>The mode a plain capture uses.</summary>
-    public DisplayModeDescription DisplayMode { get; set; }
+    internal DisplayModeDescription DisplayMode { get; set; }
 
     /// <summary>Window size in pixels; resizing keeps the frustum height and follows the new aspect.</summary>
     public Size Size
@@ -138,10 +136,6 @@ public class RhinoViewport
             };
         }
     }
-
-    public Point3d CameraLocation => Camera.Location;
-
-    public Vector3d CameraDirection => Camera.Direction;
 
     public Point3d[] GetNearRect() => Camera.CornersAt(Camera.Near);
 
@@ -198,7 +192,7 @@ public class RhinoView
     public virtual RhinoViewport ActiveViewport => MainViewport;
 
     /// <summary>How many times this view was asked to redraw.</summary>
-    public int RedrawCount { get; private set; }
+    internal int RedrawCount { get; private set; }
 
     public void Redraw() => RedrawCount++;
 
@@ -245,7 +239,7 @@ public class RhinoPageView : RhinoView
     public double PageWidth { get; set; }
     public double PageHeight { get; set; }
     public int PageNumber { get; set; }
-    public string PaperName { get; set; } = string.Empty;
+    public string PaperName { get; internal set; } = string.Empty;
     /// <summary>Pages here have no details, so the page itself is always active.</summary>
     public bool PageIsActive => true;
     public Guid ActiveDetailId => Guid.Empty;
@@ -506,7 +500,7 @@ public class ZBufferCapture : IDisposable
         DisplayModeId = viewport.DisplayMode.Id;
     }
 
-    public Guid DisplayModeId { get; private set; }
+    internal Guid DisplayModeId { get; private set; }
 
     public void SetDisplayMode(Guid modeId) => DisplayModeId = modeId;
     public void ShowIsocurves(bool on) => _shown["Isocurves"] = on;

@@ -99,7 +99,7 @@ public class Material : ModelComponent
 
     public bool SetBitmapTexture(string filename) => SetTexture(new Texture { FileName = filename }, TextureType.Bitmap);
 
-    public Texture? GetTexture(TextureType which) => _textures.TryGetValue(which, out var texture) ? texture : null;
+    internal Texture? GetTexture(TextureType which) => _textures.TryGetValue(which, out var texture) ? texture : null;
 }
 
 public enum InstanceDefinitionLayerStyle
@@ -113,7 +113,7 @@ public sealed class InstanceDefinition : ModelComponent
 {
     internal readonly List<RhinoObject> Members = new();
 
-    public string Description { get; internal set; } = string.Empty;
+    internal string Description { get; set; } = string.Empty;
     public InstanceDefinitionLayerStyle LayerStyle { get; internal set; } = InstanceDefinitionLayerStyle.None;
 
     public RhinoObject[] GetObjects() => Members.ToArray();
@@ -156,13 +156,11 @@ public class ObjectAttributes
     private Dictionary<string, string> _userStrings = new(StringComparer.Ordinal);
 
     public Guid ObjectId { get; set; }
-    public string Name { get; set; } = string.Empty;
     public int LayerIndex { get; set; }
     public ObjectColorSource ColorSource { get; set; } = ObjectColorSource.ColorFromLayer;
-    public Color ObjectColor { get; set; } = Color.Black;
     public ObjectMaterialSource MaterialSource { get; set; } = ObjectMaterialSource.MaterialFromLayer;
     public int MaterialIndex { get; set; } = -1;
-    public bool Visible { get; set; } = true;
+    internal bool Visible { get; set; } = true;
 
     public bool SetUserString(string key, string value)
     {
@@ -217,7 +215,7 @@ public class RhinoObject
     public bool IsDeleted { get; internal set; }
     public bool IsHidden => !_attributes.Visible;
     /// <summary>True for the objects that make up a block definition.</summary>
-    public bool IsInstanceDefinitionGeometry { get; internal set; }
+    internal bool IsInstanceDefinitionGeometry { get; set; }
 
     public ObjectType ObjectType => Geometry switch
     {
@@ -237,8 +235,6 @@ public class InstanceObject : RhinoObject
         : base(geometry, attributes)
     {
     }
-
-    public Transform InstanceXform => ((InstanceReferenceGeometry)Geometry).Xform;
 
     public InstanceDefinition? InstanceDefinition =>
         Document?.InstanceDefinitions.FindById(((InstanceReferenceGeometry)Geometry).ParentIdefId);

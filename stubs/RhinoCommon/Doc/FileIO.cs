@@ -48,8 +48,6 @@ public class File3dmObjectTable : IEnumerable<File3dmObject>
         _objects = objects;
     }
 
-    public int Count => _objects.Count;
-
     public IEnumerator<File3dmObject> GetEnumerator() => _objects.GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -19,7 +19,7 @@ public class RenderMaterial : RenderContent
     }
 
     /// <summary>The plain material this render material was made from.</summary>
-    public Material SimulatedMaterial { get; }
+    internal Material SimulatedMaterial { get; }
 
     public static RenderMaterial? CreateBasicMaterial(Material material, RhinoDoc doc) =>
         material is null ? null : new RenderMaterial(material);
@@ -36,11 +36,11 @@ public class TextureMapping
         Capped = capped;
     }
 
-    public Plane Plane { get; }
-    public Interval Dx { get; }
-    public Interval Dy { get; }
-    public Interval Dz { get; }
-    public bool Capped { get; }
+    internal Plane Plane { get; }
+    internal Interval Dx { get; }
+    internal Interval Dy { get; }
+    internal Interval Dz { get; }
+    internal bool Capped { get; }
 
     public static TextureMapping CreateBoxMapping(Plane plane, Interval dx, Interval dy, Interval dz, bool capped) =>
         new(plane, dx, dy, dz, capped);

@@ -104,9 +104,6 @@ public sealed class RhinoDoc
     public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
     public bool Modified { get; set; }
     public bool UndoRecordingEnabled { get; set; } = true;
-    /// <summary>Full path of the .3dm file the document came from; empty for a new document.</summary>
-    public string Path { get; private set; } = string.Empty;
-
     /// <summary>
     /// A new document: Rhino's Default layer and the Top, Front, Right and Perspective views.
     /// With a template path, the template's content is read in as well.
@@ -114,12 +111,7 @@ public sealed class RhinoDoc
     public static RhinoDoc CreateHeadless(string? templatePath) => Create(templatePath);
 
     /// <summary>Opens a .3dm file (through Rhino3dm) into a new document.</summary>
-    public static RhinoDoc OpenHeadless(string path)
-    {
-        var doc = Create(path);
-        doc.Path = System.IO.Path.GetFullPath(path);
-        return doc;
-    }
+    public static RhinoDoc OpenHeadless(string path) => Create(path);
 
     private static RhinoDoc Create(string? path)
     {

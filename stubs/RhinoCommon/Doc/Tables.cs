@@ -135,8 +135,6 @@ public sealed class StringTable
 {
     private readonly Dictionary<string, string> _values = new(StringComparer.Ordinal);
 
-    public int Count => _values.Count;
-
     public string? GetValue(string key) => key is not null && _values.TryGetValue(key, out var value) ? value : null;
 
     /// <summary>Stores the value and returns the previous one (null when there was none).</summary>
@@ -203,7 +201,7 @@ public sealed class ViewTable : IEnumerable<RhinoView>
     }
 
     /// <summary>How many times the document's views were asked to redraw.</summary>
-    public int RedrawCount { get; private set; }
+    internal int RedrawCount { get; private set; }
 
     public void Redraw()
     {
@@ -252,7 +250,7 @@ public sealed class InstanceDefinitionTable
         _doc = doc;
     }
 
-    public int Count => _definitions.Count;
+    internal int Count => _definitions.Count;
 
     public InstanceDefinition this[int index] => _definitions[index];
 

@@ -124,10 +124,8 @@ internal static class ThreeDmReader
         var attributes = new ObjectAttributes
         {
             ObjectId = source.ObjectId,
-            Name = source.Name ?? string.Empty,
             LayerIndex = source.LayerIndex,
             ColorSource = (ObjectColorSource)(int)source.ColorSource,
-            ObjectColor = source.ObjectColor,
             MaterialSource = (ObjectMaterialSource)(int)source.MaterialSource,
             MaterialIndex = source.MaterialIndex,
             Visible = source.Visible,

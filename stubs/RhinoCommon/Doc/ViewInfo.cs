@@ -48,10 +48,6 @@ public class ViewportInfo
         set => Camera = Camera.WithFrustumAspect(value);
     }
 
-    public bool IsPerspectiveProjection => Camera.IsPerspective;
-
-    public double Camera35mmLensLength => Camera.LensLength;
-
     public bool SetScreenPort(Rectangle windowRectangle)
     {
         if (windowRectangle.Width == 0 || windowRectangle.Height == 0)
