@@ -30,10 +30,7 @@ namespace Rhino.Commands
     {
         public CommandStyleAttribute(Style styles)
         {
-            Styles = styles;
         }
-
-        public Style Styles { get; }
     }
 
     public abstract class Command
@@ -69,11 +66,15 @@ namespace Rhino.Commands
             }
         }
 
-        /// <summary>Creates one instance of every command class in the plug-in's assembly; a second class with a taken name is reported and skipped.</summary>
+        /// <summary>
+        /// Creates one instance of every command class in the plug-in's assembly, in order of full type name (so the
+        /// outcome does not hang on the order files were compiled in); a later class with a taken name is reported and skipped.
+        /// </summary>
         internal static void RegisterAll(PlugIn plugIn)
         {
             var types = plugIn.GetType().Assembly.GetTypes()
-                .Where(t => t.IsSubclassOf(typeof(Command)) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null);
+                .Where(t => t.IsSubclassOf(typeof(Command)) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null)
+                .OrderBy(t => t.FullName, StringComparer.Ordinal);
             foreach (var type in types)
             {
                 var command = (Command)Activator.CreateInstance(type)!;
