@@ -3,6 +3,8 @@ using Rhino;
 using Rhino.StandIn;
 
 Host.ClaimUiThread();
+// A desktop always has its app-data folder; a fresh XDG_CONFIG_HOME may not exist yet.
+Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
 RhinoDoc.ActiveDoc = args.Length > 0 ? RhinoDoc.OpenHeadless(args[0]) : RhinoDoc.CreateHeadless(null);
 if (Host.Load(new RhinoBanana.RhinoBananaPlugIn()) != Rhino.PlugIns.LoadReturnCode.Success)
 {

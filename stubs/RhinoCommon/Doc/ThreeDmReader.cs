@@ -207,7 +207,7 @@ internal static class ThreeDmReader
         return xform;
     }
 
-    /// <summary>The file's camera and frustum; the screen port is the file's own unless a window size is given.</summary>
+    /// <summary>The file's camera (unit direction, up from its orthonormal frame) and frustum; the screen port is the file's own unless a window size is given.</summary>
     private static ViewportCamera ConvertCamera(R.DocObjects.ViewportInfo source, Size? windowSize)
     {
         var port = source.ScreenPort;
@@ -216,8 +216,8 @@ internal static class ThreeDmReader
             : new Rectangle(port.X, port.Y, port.Width, port.Height);
         return new ViewportCamera(
             ConvertPoint(source.CameraLocation),
-            ConvertVector(source.CameraDirection),
-            ConvertVector(source.CameraUp),
+            ConvertVector(source.CameraDirection).Unitized(),
+            ConvertVector(source.CameraY),
             source.IsPerspectiveProjection,
             source.Camera35mmLensLength,
             source.FrustumLeft,

@@ -107,6 +107,12 @@ internal static class MaterialLibraryInstaller
             // tells it whether a backup exists.
             Directory.Move(incomingRoot, materialsRoot);
             promoted = true;
+            // The model library shares the assets root, so its items are moved back from the backup.
+            foreach (var modelEntry in new[] { "models", "model-manifest.json", "ModelAssetTextures" })
+            {
+                TryMoveEntry(Path.Combine(backupRoot, modelEntry), Path.Combine(materialsRoot, modelEntry));
+            }
+
             // A failure to delete the backup is ignored; the install still counts as successful.
             TryDeleteDirectory(backupRoot);
             return (true, parsedManifest, null);
@@ -213,6 +219,32 @@ internal static class MaterialLibraryInstaller
             archiveStream,
             destinationRoot,
             out error);
+    }
+
+    /// <summary>
+    /// Moves a file or folder unless the destination is taken. Every failure is swallowed.
+    /// </summary>
+    private static void TryMoveEntry(string source, string destination)
+    {
+        try
+        {
+            if (Path.Exists(destination))
+            {
+                return;
+            }
+
+            if (Directory.Exists(source))
+            {
+                Directory.Move(source, destination);
+            }
+            else if (File.Exists(source))
+            {
+                File.Move(source, destination);
+            }
+        }
+        catch
+        {
+        }
     }
 
     /// <summary>
