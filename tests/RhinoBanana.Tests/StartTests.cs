@@ -28,11 +28,15 @@ public class StartTests
         Assert.Equal(403, status);
     }
 
-    [Fact]
-    public void Open_web_ui_command_prints_the_address()
+    [Theory]
+    [InlineData("RhinoBananaOpenWebUI")]
+    [InlineData("_RhinoBanana")]
+    public void Web_ui_commands_open_the_browser_fallback_on_linux(string command)
     {
-        PluginHost.RunCommand("RhinoBananaOpenWebUI");
-        Assert.Contains(PluginHost.Url, PluginHost.Console.ToString());
+        _ = PluginHost.Url;
+        var before = PluginHost.Console.ToString().Length;
+        PluginHost.RunCommand(command);
+        Assert.Contains("Web UI opened in browser at " + PluginHost.Url, PluginHost.Console.ToString()[before..]);
     }
 
     [Theory]
