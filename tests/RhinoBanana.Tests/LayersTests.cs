@@ -33,7 +33,9 @@ public class LayersTests
         doc.Objects.Add(mesh, new ObjectAttributes { LayerIndex = glass });
         doc.Objects.Add(new Curve(corners), new ObjectAttributes { LayerIndex = notes });
 
-        var data = (await WithDoc(doc, () => PluginHost.GetJsonAsync("/api/layers"))).Body.GetProperty("data");
+        using var active = new ActiveDoc(doc);
+
+        var data = (await PluginHost.GetJsonAsync("/api/layers")).Body.GetProperty("data");
 
         var layers = data.GetProperty("layers").EnumerateArray().Select(l => (
             Id: l.GetProperty("id").GetString()!,
@@ -56,20 +58,21 @@ public class LayersTests
     [Fact]
     public async Task Layer_overrides_are_normalised_stored_and_read_back()
     {
-        var doc = RhinoDoc.CreateHeadless(null);
+        using var active = new ActiveDoc(RhinoDoc.CreateHeadless(null));
+        var doc = active.Doc;
         const string body = "{\"overrides\":{\" Walls \":\" brick \",\"X\":\"  \",\" \":\"y\"},\"layerHints\":{\"Glass\":{\"include\":false,\"mode\":\"REGIONALLY\"},\"Walls\":{}}}";
         const string expected = "{\"overrides\":{\"Walls\":\"brick\"},\"layerHints\":{\"Glass\":{\"include\":false,\"mode\":\"regionally\"},\"Walls\":{\"include\":true,\"mode\":\"geometrically\"}}}";
 
-        var (status, posted) = await WithDoc(doc, () => PluginHost.PostJsonAsync("/api/doc/layer-overrides", body));
-        var (_, read) = await WithDoc(doc, () => PluginHost.GetJsonAsync("/api/doc/layer-overrides"));
-        var (refused, _) = await WithDoc(doc, () => PluginHost.PostJsonAsync("/api/doc/layer-overrides", "{}", trusted: false));
+        var (status, posted) = await PluginHost.PostJsonAsync("/api/doc/layer-overrides", body);
+        var (_, read) = await PluginHost.GetJsonAsync("/api/doc/layer-overrides");
+        var (refused, _) = await PluginHost.PostJsonAsync("/api/doc/layer-overrides", "{}", trusted: false);
 
         Assert.Equal(200, status);
         Assert.Equal(expected, posted.GetProperty("data").GetRawText());
         Assert.Equal(expected, doc.Strings.GetValue(OverridesKey));
         Assert.Equal(expected, read.GetProperty("data").GetRawText());
         Assert.Equal(403, refused);
-        await WithDoc(doc, () => PluginHost.PostJsonAsync("/api/doc/layer-overrides", "{\"overrides\":{\"a\":\" \"}}"));
+        await PluginHost.PostJsonAsync("/api/doc/layer-overrides", "{\"overrides\":{\"a\":\" \"}}");
         Assert.Equal("", doc.Strings.GetValue(OverridesKey));
     }
 
@@ -79,10 +82,10 @@ public class LayersTests
     [InlineData("not json", "{\"overrides\":{},\"layerHints\":{}}")]
     public async Task Stored_overrides_are_read_as_payload_or_legacy_map(string stored, string expected)
     {
-        var doc = RhinoDoc.CreateHeadless(null);
-        doc.Strings.SetString(OverridesKey, stored);
+        using var active = new ActiveDoc(RhinoDoc.CreateHeadless(null));
+        active.Doc.Strings.SetString(OverridesKey, stored);
 
-        var (_, body) = await WithDoc(doc, () => PluginHost.GetJsonAsync("/api/doc/layer-overrides"));
+        var (_, body) = await PluginHost.GetJsonAsync("/api/doc/layer-overrides");
 
         Assert.Equal(expected, body.GetProperty("data").GetRawText());
     }
@@ -90,8 +93,10 @@ public class LayersTests
     [Fact]
     public async Task Without_a_document_layers_are_empty_and_overrides_are_refused()
     {
-        var (_, layers) = await WithDoc(null, () => PluginHost.GetJsonAsync("/api/layers"));
-        var (status, posted) = await WithDoc(null, () => PluginHost.PostJsonAsync("/api/doc/layer-overrides", "{\"overrides\":{\"a\":\"b\"}}"));
+        using var none = new ActiveDoc(null!);
+
+        var (_, layers) = await PluginHost.GetJsonAsync("/api/layers");
+        var (status, posted) = await PluginHost.PostJsonAsync("/api/doc/layer-overrides", "{\"overrides\":{\"a\":\"b\"}}");
 
         Assert.Equal(0, layers.GetProperty("data").GetProperty("layers").GetArrayLength());
         Assert.Equal("#FFFFFF", layers.GetProperty("data").GetProperty("backgroundColor").GetString());
@@ -111,20 +116,5 @@ public class LayersTests
         Assert.DoesNotContain(assigned, a => a.Name == "Black");
         // A grey (or black) layer gets a grey entry: channels at most 8 apart.
         Assert.All(assigned.Skip(2).Take(2), a => Assert.InRange(new[] { a.Color.R, a.Color.G, a.Color.B }.Max() - new[] { a.Color.R, a.Color.G, a.Color.B }.Min(), 0, 8));
-    }
-
-    private static async Task<T> WithDoc<T>(RhinoDoc? doc, Func<Task<T>> call)
-    {
-        _ = PluginHost.Url;
-        var previous = RhinoDoc.ActiveDoc;
-        RhinoDoc.ActiveDoc = doc;
-        try
-        {
-            return await call();
-        }
-        finally
-        {
-            RhinoDoc.ActiveDoc = previous;
-        }
     }
 }

@@ -1,7 +1,6 @@
 using System.Formats.Tar;
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Rhino;
@@ -280,63 +279,6 @@ public class MaterialLibraryTests
                 ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }
                 : new HttpResponseMessage(HttpStatusCode.NotFound));
         }
-    }
-}
-
-/// <summary>Sets the active document for a test and puts the previous one back.</summary>
-internal sealed class ActiveDoc : IDisposable
-{
-    private readonly RhinoDoc? _previous = RhinoDoc.ActiveDoc;
-
-    internal ActiveDoc(RhinoDoc doc)
-    {
-        _ = PluginHost.Url;
-        Doc = doc;
-        RhinoDoc.ActiveDoc = doc;
-    }
-
-    internal RhinoDoc Doc { get; }
-
-    public void Dispose() => RhinoDoc.ActiveDoc = _previous;
-}
-
-/// <summary>
-/// Storage on 127.0.0.1 in the shape of Firebase Storage (/v0/b/{bucket}/o/{object}?alt=media, refusing requests with
-/// no Authorization header); RHINOBANANA_STORAGE_URL points at it while it runs.
-/// </summary>
-internal sealed class LocalStorage : IDisposable
-{
-    private readonly HttpListener _listener = new();
-    private readonly string? _previousUrl = Environment.GetEnvironmentVariable("RHINOBANANA_STORAGE_URL");
-
-    internal LocalStorage(Dictionary<string, byte[]> objects)
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        _listener.Start();
-        Environment.SetEnvironmentVariable("RHINOBANANA_STORAGE_URL", $"http://127.0.0.1:{port}/");
-        _ = Task.Run(async () =>
-        {
-            while (_listener.IsListening)
-            {
-                var context = await _listener.GetContextAsync();
-                var parts = context.Request.RawUrl!.Split('?')[0].Split('/');
-                var key = parts.Length == 6 && parts[1] == "v0" && parts[4] == "o" ? Uri.UnescapeDataString(parts[3] + "/" + parts[5]) : "";
-                context.Response.StatusCode = context.Request.Headers["Authorization"] is null ? 401 : objects.ContainsKey(key) ? 200 : 404;
-                if (context.Response.StatusCode == 200)
-                    await context.Response.OutputStream.WriteAsync(objects[key]);
-                context.Response.Close();
-            }
-        });
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("RHINOBANANA_STORAGE_URL", _previousUrl);
-        _listener.Close();
     }
 }
 

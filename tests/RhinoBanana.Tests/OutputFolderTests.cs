@@ -16,16 +16,13 @@ namespace RhinoBanana.Tests;
 internal sealed class OutputFolder : IDisposable
 {
     private const string MachineKey = RhinoHostConstants.PluginSettingsKeys.MachineOutputDir;
-    private readonly RhinoDoc? _previousDoc;
+    private readonly ActiveDoc _active = new(RhinoDoc.CreateHeadless(null));
     private readonly string _previousMachineDir;
 
     internal OutputFolder(bool set = true)
     {
-        _ = PluginHost.Url;
-        _previousDoc = RhinoDoc.ActiveDoc;
         _previousMachineDir = RhinoBananaPlugIn.Instance!.Settings.GetString(MachineKey, string.Empty);
         RhinoBananaPlugIn.Instance.Settings.SetString(MachineKey, string.Empty);
-        RhinoDoc.ActiveDoc = Doc = RhinoDoc.CreateHeadless(null);
         if (set)
         {
             Directory.CreateDirectory(Dir);
@@ -33,7 +30,7 @@ internal sealed class OutputFolder : IDisposable
         }
     }
 
-    internal RhinoDoc Doc { get; }
+    internal RhinoDoc Doc => _active.Doc;
 
     internal string Dir { get; } = Path.Combine(PluginHost.ConfigHome, "out-" + Guid.NewGuid().ToString("N"));
 
@@ -52,7 +49,7 @@ internal sealed class OutputFolder : IDisposable
 
     public void Dispose()
     {
-        RhinoDoc.ActiveDoc = _previousDoc;
+        _active.Dispose();
         RhinoBananaPlugIn.Instance!.Settings.SetString(MachineKey, _previousMachineDir);
     }
 }

@@ -91,19 +91,9 @@ public class PeopleProxyTests
 
     private static (string Output, RhinoDoc Doc) Run(RhinoDoc doc, params string[] typedLines)
     {
-        _ = PluginHost.Url;
-        var previous = RhinoDoc.ActiveDoc;
+        using var active = new ActiveDoc(doc);
         var start = PluginHost.Console.ToString().Length;
-        RhinoDoc.ActiveDoc = doc;
-        try
-        {
-            PluginHost.RunCommand(Command, typedLines);
-        }
-        finally
-        {
-            RhinoDoc.ActiveDoc = previous;
-        }
-
+        PluginHost.RunCommand(Command, typedLines);
         return (PluginHost.Console.ToString()[start..], doc);
     }
 

@@ -1,4 +1,6 @@
+using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
@@ -92,5 +94,71 @@ internal static class PluginHost
     {
         var text = await response.Content.ReadAsStringAsync();
         return string.IsNullOrWhiteSpace(text) ? default : JsonDocument.Parse(text).RootElement.Clone();
+    }
+}
+
+/// <summary>Sets the active document for a test and puts the previous one back.</summary>
+internal sealed class ActiveDoc : IDisposable
+{
+    private readonly RhinoDoc? _previous = RhinoDoc.ActiveDoc;
+
+    internal ActiveDoc(RhinoDoc doc)
+    {
+        _ = PluginHost.Url;
+        Doc = doc;
+        RhinoDoc.ActiveDoc = doc;
+    }
+
+    internal RhinoDoc Doc { get; }
+
+    public void Dispose() => RhinoDoc.ActiveDoc = _previous;
+}
+
+/// <summary>
+/// Storage on 127.0.0.1 in the shapes of Firebase Storage (/v0/b/{bucket}/o/{object}?alt=media and /{bucket}/{object},
+/// refusing requests with neither an Authorization header nor a token); RHINOBANANA_STORAGE_URL points at it while it runs.
+/// </summary>
+internal sealed class LocalStorage : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    private readonly string? _previousUrl = Environment.GetEnvironmentVariable("RHINOBANANA_STORAGE_URL");
+
+    internal LocalStorage(Dictionary<string, byte[]> objects)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Url = $"http://127.0.0.1:{port}/";
+        _listener.Prefixes.Add(Url);
+        _listener.Start();
+        Environment.SetEnvironmentVariable("RHINOBANANA_STORAGE_URL", Url);
+        _ = Task.Run(async () =>
+        {
+            while (_listener.IsListening)
+            {
+                var context = await _listener.GetContextAsync();
+                Requests.Add(context.Request.RawUrl!);
+                var path = context.Request.RawUrl!.Split('?')[0];
+                var key = Uri.UnescapeDataString(path.StartsWith("/v0/b/") ? path[6..].Replace("/o/", "/") : path[1..]);
+                context.Response.StatusCode = context.Request.Headers["Authorization"] is null && context.Request.QueryString["token"] is null ? 401 : objects.ContainsKey(key) ? 200 : 404;
+                if (key.EndsWith(".png"))
+                    context.Response.ContentType = "image/png";
+                if (context.Response.StatusCode == 200)
+                    await context.Response.OutputStream.WriteAsync(objects[key]);
+                context.Response.Close();
+            }
+        });
+    }
+
+    internal string Url { get; }
+
+    /// <summary>The path and query of each request, in order.</summary>
+    internal List<string> Requests { get; } = new();
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("RHINOBANANA_STORAGE_URL", _previousUrl);
+        _listener.Close();
     }
 }

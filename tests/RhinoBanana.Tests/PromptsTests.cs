@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Rhino;
 using Rhino.StandIn;
@@ -91,35 +89,16 @@ public class PromptsTests
     [Fact]
     public async Task Download_fetches_from_the_configured_storage_origin_only()
     {
-        using var storage = new HttpListener();
-        var origin = $"http://127.0.0.1:{FreePort()}/";
-        storage.Prefixes.Add(origin);
-        storage.Start();
-        var served = Task.Run(async () =>
-        {
-            var context = await storage.GetContextAsync();
-            context.Response.ContentType = "image/png";
-            await context.Response.OutputStream.WriteAsync(Png);
-            context.Response.Close();
-            return context.Request.RawUrl;
-        });
-        var previous = Environment.GetEnvironmentVariable("RHINOBANANA_STORAGE_URL");
-        Environment.SetEnvironmentVariable("RHINOBANANA_STORAGE_URL", origin);
-        try
-        {
-            var (_, downloaded) = await PluginHost.PostJsonAsync("/api/prompt-image/cache",
-                $"{{\"action\":\"download\",\"id\":\"d1\",\"url\":\"{origin}v0/b/bucket/o/cat.png?alt=media&token=t\"}}");
-            var (_, elsewhere) = await PluginHost.PostJsonAsync("/api/prompt-image/cache", "{\"url\":\"http://127.0.0.1:1/cat.png\"}");
+        using var storage = new LocalStorage(new() { ["bucket/cat.png"] = Png });
 
-            Assert.Equal("PromptImages/d1.png", downloaded.GetProperty("data").GetProperty("path").GetString());
-            Assert.Equal("/v0/b/bucket/o/cat.png?alt=media&token=t", await served);
-            Assert.Equal(Png, File.ReadAllBytes(Path.Combine(PluginHost.AppData, "PromptImages", "d1.png")));
-            Assert.Equal("Download URL must be https.", elsewhere.GetProperty("error").GetProperty("message").GetString());
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("RHINOBANANA_STORAGE_URL", previous);
-        }
+        var (_, downloaded) = await PluginHost.PostJsonAsync("/api/prompt-image/cache",
+            $"{{\"action\":\"download\",\"id\":\"d1\",\"url\":\"{storage.Url}v0/b/bucket/o/cat.png?alt=media&token=t\"}}");
+        var (_, elsewhere) = await PluginHost.PostJsonAsync("/api/prompt-image/cache", "{\"url\":\"http://127.0.0.1:1/cat.png\"}");
+
+        Assert.Equal("PromptImages/d1.png", downloaded.GetProperty("data").GetProperty("path").GetString());
+        Assert.Equal("/v0/b/bucket/o/cat.png?alt=media&token=t", storage.Requests[0]);
+        Assert.Equal(Png, File.ReadAllBytes(Path.Combine(PluginHost.AppData, "PromptImages", "d1.png")));
+        Assert.Equal("Download URL must be https.", elsewhere.GetProperty("error").GetProperty("message").GetString());
     }
 
     [Fact]
@@ -246,29 +225,16 @@ public class PromptsTests
     /// <summary>Runs with a new active document and empty plug-in prompts, and puts both back afterwards.</summary>
     private static async Task<T> WithPromptStores<T>(Func<RhinoDoc, Task<T>> body)
     {
-        _ = PluginHost.Url;
-        var previousDoc = RhinoDoc.ActiveDoc;
+        using var active = new ActiveDoc(RhinoDoc.CreateHeadless(null));
         var previousPrompts = Settings.GetString(PromptsKey, "");
-        var doc = RhinoDoc.CreateHeadless(null);
-        RhinoDoc.ActiveDoc = doc;
         Settings.SetString(PromptsKey, "");
         try
         {
-            return await body(doc);
+            return await body(active.Doc);
         }
         finally
         {
-            RhinoDoc.ActiveDoc = previousDoc;
             Settings.SetString(PromptsKey, previousPrompts);
         }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

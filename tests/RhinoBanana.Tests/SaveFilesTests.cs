@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using RhinoBanana.Adapters.Web.Api.SaveFiles;
 using Xunit;
@@ -17,55 +15,31 @@ public class SaveFilesTests
         using var folder = new OutputFolder();
         var png = OutputFolder.Image(folder.Dir + "-src/a.png", 5, 5);
         var jpeg = OutputFolder.Image(folder.Dir + "-src/b.jpg", 6, 6);
-        var port = FreePort();
-        using var storage = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
-        storage.Start();
-        var downloads = 0;
-        _ = Task.Run(async () =>
+        using var storage = new LocalStorage(new() { ["bucket/gen/c.png"] = File.ReadAllBytes(png) });
+        var request = Json(new
         {
-            while (storage.IsListening)
+            files = new[]
             {
-                var context = await storage.GetContextAsync();
-                Interlocked.Increment(ref downloads);
-                context.Response.ContentType = "image/png";
-                await context.Response.OutputStream.WriteAsync(File.ReadAllBytes(png));
-                context.Response.Close();
-            }
+                "data:image/png;base64," + Convert.ToBase64String(File.ReadAllBytes(png)),
+                new Uri(jpeg).AbsoluteUri,
+                $"{storage.Url}v0/b/bucket/o/gen%2Fc.png?alt=media&token=t"
+            },
+            promptTitle = "Chair test",
+            requestId = Guid.NewGuid().ToString()
         });
-        var previous = Environment.GetEnvironmentVariable(StorageVariable);
-        Environment.SetEnvironmentVariable(StorageVariable, $"http://127.0.0.1:{port}/");
-        try
-        {
-            var request = Json(new
-            {
-                files = new[]
-                {
-                    "data:image/png;base64," + Convert.ToBase64String(File.ReadAllBytes(png)),
-                    new Uri(jpeg).AbsoluteUri,
-                    $"http://127.0.0.1:{port}/v0/b/bucket/o/gen%2Fc.png?alt=media&token=t"
-                },
-                promptTitle = "Chair test",
-                requestId = Guid.NewGuid().ToString()
-            });
 
-            var (_, first) = await PluginHost.PostJsonAsync("/api/save-files", request);
-            var (_, again) = await PluginHost.PostJsonAsync("/api/save-files", request);
+        var (_, first) = await PluginHost.PostJsonAsync("/api/save-files", request);
+        var (_, again) = await PluginHost.PostJsonAsync("/api/save-files", request);
 
-            var files = Data(first).GetProperty("files").EnumerateArray().Select(f => f.GetString()!).ToArray();
-            Assert.Equal(new[] { ".png", ".jpg", ".png" }, files.Select(Path.GetExtension));
-            Assert.All(files, f => Assert.Matches(new Regex(@"^RB Chair test \d{4}-\d\d-\d\d \d\d\.\d\d\.\d\d\.\d{7}( \(2\))?\.(png|jpg)$"), Path.GetFileName(f)));
-            Assert.Equal(files.Order(), Directory.GetFiles(folder.Dir).Order());
-            Assert.Equal(File.ReadAllBytes(jpeg), File.ReadAllBytes(files[1]));
-            Assert.Equal(File.ReadAllBytes(png), File.ReadAllBytes(files[2]));
-            Assert.Equal(files, Data(again).GetProperty("files").EnumerateArray().Select(f => f.GetString()!));
-            Assert.Equal(3, Directory.GetFiles(folder.Dir).Length);
-            Assert.Equal(1, downloads);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable(StorageVariable, previous);
-            storage.Stop();
-        }
+        var files = Data(first).GetProperty("files").EnumerateArray().Select(f => f.GetString()!).ToArray();
+        Assert.Equal(new[] { ".png", ".jpg", ".png" }, files.Select(Path.GetExtension));
+        Assert.All(files, f => Assert.Matches(new Regex(@"^RB Chair test \d{4}-\d\d-\d\d \d\d\.\d\d\.\d\d\.\d{7}( \(2\))?\.(png|jpg)$"), Path.GetFileName(f)));
+        Assert.Equal(files.Order(), Directory.GetFiles(folder.Dir).Order());
+        Assert.Equal(File.ReadAllBytes(jpeg), File.ReadAllBytes(files[1]));
+        Assert.Equal(File.ReadAllBytes(png), File.ReadAllBytes(files[2]));
+        Assert.Equal(files, Data(again).GetProperty("files").EnumerateArray().Select(f => f.GetString()!));
+        Assert.Equal(3, Directory.GetFiles(folder.Dir).Length);
+        Assert.Single(storage.Requests);
     }
 
     [Fact]
@@ -199,14 +173,5 @@ public class SaveFilesTests
     {
         var (_, body) = await PluginHost.GetJsonAsync("/api/incidents/pending?summary=1");
         return Data(body).GetProperty("pendingCount").GetInt32();
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 }

@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Text.Json;
 using Rhino;
-using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using RhinoBanana.Adapters.Web.Views.Services;
@@ -16,7 +15,7 @@ public class ViewsTests
     [Fact]
     public async Task Views_lists_model_views_layouts_and_saved_views()
     {
-        using var scope = new ActiveDocScope();
+        using var scope = new ActiveDoc(DocWithSavedView());
         scope.Doc.Views.AddPageView("Page 1", 420, 297).PageName = "A1 Plan";
 
         var (status, body) = await PluginHost.GetJsonAsync("/api/views");
@@ -42,7 +41,7 @@ public class ViewsTests
     [Fact]
     public async Task Screenshot_is_scaled_to_the_long_edge()
     {
-        using var scope = new ActiveDocScope();
+        using var scope = new ActiveDoc(DocWithSavedView());
 
         var size = await GetPngSizeAsync("/api/view/screenshot?targetId=modelView:Perspective&maxEdge=256");
 
@@ -52,8 +51,8 @@ public class ViewsTests
     [Fact]
     public async Task Render_preview_of_a_saved_view_is_cropped_and_puts_the_viewport_back()
     {
-        using var scope = new ActiveDocScope();
-        var viewport = scope.Perspective;
+        using var scope = new ActiveDoc(DocWithSavedView());
+        var viewport = scope.Doc.Views.ActiveView!.ActiveViewport;
         viewport.Size = new Size(800, 600);
 
         var size = await GetPngSizeAsync("/api/view/render-preview?targetId=savedView:Entrance&maxEdge=512&aspectRatio=16:9");
@@ -66,7 +65,7 @@ public class ViewsTests
     [Fact]
     public async Task Shaded_preview_restores_layer_colours_attributes_and_undo()
     {
-        using var scope = new ActiveDocScope();
+        using var scope = new ActiveDoc(DocWithSavedView());
         var doc = scope.Doc;
         var walls = doc.Layers.Add(new Layer { Name = "Walls", Color = Color.Red });
         var glass = doc.Layers.Add(new Layer { Name = "Glass", Color = Color.Gray });
@@ -87,7 +86,7 @@ public class ViewsTests
     [Fact]
     public async Task Layout_preview_takes_the_page_aspect()
     {
-        using var scope = new ActiveDocScope();
+        using var scope = new ActiveDoc(DocWithSavedView());
         scope.Doc.Views.AddPageView("Page 1", 420, 297);
 
         var size = await GetPngSizeAsync("/api/view/layout-preview?targetId=layout:Page%201&maxEdge=1024");
@@ -98,7 +97,7 @@ public class ViewsTests
     [Fact]
     public async Task Depth_preview_sends_the_range_in_metres()
     {
-        using var scope = new ActiveDocScope();
+        using var scope = new ActiveDoc(DocWithSavedView());
         const string path = "/api/view/depth-preview?targetId=modelView:Perspective&maxEdge=128";
 
         var (status, png, response) = await PluginHost.GetBytesAsync(path);
@@ -116,20 +115,21 @@ public class ViewsTests
     [Fact]
     public async Task Camera_info_reads_saved_and_model_views()
     {
-        using var scope = new ActiveDocScope();
+        using var scope = new ActiveDoc(DocWithSavedView());
+        var perspective = scope.Doc.Views.ActiveView!.ActiveViewport;
 
         var (_, saved) = await PluginHost.GetJsonAsync("/api/view/camera-info?targetId=savedView:Entrance");
         var (_, top) = await PluginHost.GetJsonAsync("/api/view/camera-info?targetId=modelView:Top");
 
         Assert.Equal("{\"lensMm\":35,\"projection\":\"perspective\"}", saved.GetProperty("data").GetRawText());
         Assert.Equal("parallel", top.GetProperty("data").GetProperty("projection").GetString());
-        Assert.Equal(50, scope.Perspective.Camera35mmLensLength);
+        Assert.Equal(50, perspective.Camera35mmLensLength);
     }
 
     [Fact]
     public async Task Thumb_draws_the_saved_view_name()
     {
-        using var scope = new ActiveDocScope();
+        using var scope = new ActiveDoc(DocWithSavedView());
 
         var (status, png, _) = await PluginHost.GetBytesAsync("/api/view/thumb?targetId=savedView%3AEntrance");
 
@@ -153,7 +153,7 @@ public class ViewsTests
     [InlineData("camera-info?targetId=modelView:", "invalid_target_id")]
     public async Task Unknown_or_malformed_target_is_refused(string route, string code)
     {
-        using var scope = new ActiveDocScope();
+        using var scope = new ActiveDoc(DocWithSavedView());
 
         var (status, body) = await PluginHost.GetJsonAsync("/api/view/" + route);
 
@@ -238,27 +238,15 @@ public class ViewsTests
 
     private static Brep Box() => new(new[] { new Point3d(0, 0, 0), new Point3d(100, 100, 100) });
 
-    /// <summary>A new active document with a saved view "Entrance" (lens 35, Perspective stays at 50); the old one comes back on dispose.</summary>
-    private sealed class ActiveDocScope : IDisposable
+    /// <summary>A new document with a saved view "Entrance" (lens 35; Perspective stays at 50).</summary>
+    private static RhinoDoc DocWithSavedView()
     {
-        private readonly RhinoDoc? _previous = RhinoDoc.ActiveDoc;
-
-        internal ActiveDocScope()
-        {
-            _ = PluginHost.Url;
-            Doc = RhinoDoc.CreateHeadless(null);
-            Perspective = Doc.Views.ActiveView!.ActiveViewport;
-            Perspective.Camera35mmLensLength = 35;
-            Doc.NamedViews.Add("Entrance", Perspective);
-            Perspective.Camera35mmLensLength = 50;
-            Doc.Modified = false;
-            RhinoDoc.ActiveDoc = Doc;
-        }
-
-        internal RhinoDoc Doc { get; }
-
-        internal RhinoViewport Perspective { get; }
-
-        public void Dispose() => RhinoDoc.ActiveDoc = _previous;
+        var doc = RhinoDoc.CreateHeadless(null);
+        var perspective = doc.Views.ActiveView!.ActiveViewport;
+        perspective.Camera35mmLensLength = 35;
+        doc.NamedViews.Add("Entrance", perspective);
+        perspective.Camera35mmLensLength = 50;
+        doc.Modified = false;
+        return doc;
     }
 }

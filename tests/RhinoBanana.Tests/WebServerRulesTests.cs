@@ -24,3 +24,22 @@ public class WebServerRulesTests
         Assert.Equal(7, QueryStringParser.GetIntOrDefault("/x?limit=abc", "limit", 7));
     }
 }
+
+public class AppConstantsFileTests
+{
+    [Theory]
+    [InlineData("{\"webUi\":{\"preferredPort\":18000}}", true)]
+    [InlineData("{\"webUi\":{\"preferredPort\":\"18000\"}}", false)]
+    [InlineData("[1]", false)]
+    [InlineData("{\"webUi\":", false)]
+    public void Constants_file_is_laid_over_the_defaults(string json, bool loads)
+    {
+        Assert.Equal(loads, RhinoBanana.Domain.Contracts.AppConstantsContractLoader.TryLoadMerged(json, out var constants, out var error));
+        Assert.Equal(loads, error is null);
+        if (loads)
+        {
+            Assert.Equal(18000, constants.WebUi.PreferredPort);
+            Assert.Equal(52428800, constants.WebServer.MaxInboundBytes);
+        }
+    }
+}
