@@ -89,8 +89,6 @@ namespace Rhino.StandIn
 
         public static void RaiseIdle() => RhinoApp.RaiseIdle();
 
-        public static bool IsPanelOpen(Type panelType) => Panels.IsOpen(panelType);
-
         /// <summary>
         /// The next typed line (null at end of input); the words after a command name given to RunScript come first.
         /// On the UI thread, queued delegates run while it waits, so web requests are served meanwhile.

@@ -12,7 +12,6 @@ namespace Rhino.UI
 
     public enum ShowPanelReason
     {
-        Show,
     }
 
     public interface IPanel
@@ -27,7 +26,6 @@ namespace Rhino.UI
     public static class Panels
     {
         private static readonly ConcurrentDictionary<Type, string> Captions = new();
-        private static readonly ConcurrentDictionary<Type, bool> Open = new();
 
         public static void RegisterPanel(PlugIn plugin, Type type, string caption, Assembly iconAssembly, string iconResourceId, PanelType panelType)
         {
@@ -39,17 +37,13 @@ namespace Rhino.UI
             Captions[type] = caption;
         }
 
-        /// <summary>Marks the registered panel open; the stand-in has no window to draw it in, so the Eto control is not built.</summary>
+        /// <summary>Checks that the panel is registered; the stand-in has no window to draw it in, so the Eto control is not built.</summary>
         public static void OpenPanel(Type panelType)
         {
             if (!Captions.ContainsKey(panelType))
             {
                 throw new ArgumentException($"Panel {panelType.FullName} is not registered.", nameof(panelType));
             }
-
-            Open[panelType] = true;
         }
-
-        internal static bool IsOpen(Type panelType) => Open.ContainsKey(panelType);
     }
 }

@@ -98,10 +98,10 @@ public class RhinoViewport
         DisplayMode = DisplayModeDescription.GetDisplayMode(DisplayModeDescription.ShadedId)!;
     }
 
-    public string Name { get; set; }
+    public string Name { get; }
 
     /// <summary>The mode a plain capture uses.</summary>
-    internal DisplayModeDescription DisplayMode { get; set; }
+    internal DisplayModeDescription DisplayMode { get; }
 
     /// <summary>Window size in pixels; resizing keeps the frustum height and follows the new aspect.</summary>
     public Size Size
@@ -191,10 +191,10 @@ public class RhinoView
 
     public virtual RhinoViewport ActiveViewport => MainViewport;
 
-    /// <summary>How many times this view was asked to redraw.</summary>
-    internal int RedrawCount { get; private set; }
-
-    public void Redraw() => RedrawCount++;
+    // Nothing is drawn: the view has no window.
+    public void Redraw()
+    {
+    }
 
     public Bitmap? CaptureToBitmap(Size size) => CaptureToBitmap(size, ActiveViewport.DisplayMode);
 
@@ -236,10 +236,10 @@ public class RhinoPageView : RhinoView
     }
 
     public string PageName { get; set; }
-    public double PageWidth { get; set; }
-    public double PageHeight { get; set; }
-    public int PageNumber { get; set; }
-    public string PaperName { get; internal set; } = string.Empty;
+    public double PageWidth { get; }
+    public double PageHeight { get; }
+    public int PageNumber { get; }
+    public string PaperName { get; } = string.Empty;
     /// <summary>Pages here have no details, so the page itself is always active.</summary>
     public bool PageIsActive => true;
     public Guid ActiveDetailId => Guid.Empty;
@@ -287,9 +287,9 @@ public class DisplayModeDescription
     public static Guid RenderedId => RenderedModeId;
 
     public Guid Id { get; }
-    public string EnglishName { get; set; }
+    public string EnglishName { get; }
     public string LocalName => EnglishName;
-    public DisplayPipelineAttributes DisplayAttributes { get; private set; }
+    public DisplayPipelineAttributes DisplayAttributes { get; }
     public bool InMenu { get; set; } = true;
     public bool PipelineLocked { get; set; }
 
@@ -373,8 +373,7 @@ public class DisplayModeDescription
     }
 }
 
-[Serializable]
-public class DisplayPipelineAttributes : IDisposable, ISerializable
+public class DisplayPipelineAttributes
 {
     private const string FillKey = "Fill";
 
@@ -450,10 +449,6 @@ public class DisplayPipelineAttributes : IDisposable, ISerializable
         return copy;
     }
 
-    public void Dispose()
-    {
-    }
-
     private static IEnumerable<PropertyInfo> SettableProperties(Type type) =>
         type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanRead && p.SetMethod is { IsPublic: true } && p.GetIndexParameters().Length == 0);
 
@@ -488,7 +483,6 @@ public class ZBufferCapture : IDisposable
     private readonly float _far;
     private readonly int _width;
     private readonly int _height;
-    private readonly Dictionary<string, bool> _shown = new(StringComparer.Ordinal);
 
     public ZBufferCapture(RhinoViewport viewport)
     {
@@ -497,19 +491,17 @@ public class ZBufferCapture : IDisposable
         _far = (float)camera.Far;
         _width = Math.Abs(camera.ScreenPort.Width);
         _height = Math.Abs(camera.ScreenPort.Height);
-        DisplayModeId = viewport.DisplayMode.Id;
     }
 
-    internal Guid DisplayModeId { get; private set; }
-
-    public void SetDisplayMode(Guid modeId) => DisplayModeId = modeId;
-    public void ShowIsocurves(bool on) => _shown["Isocurves"] = on;
-    public void ShowMeshWires(bool on) => _shown["MeshWires"] = on;
-    public void ShowCurves(bool on) => _shown["Curves"] = on;
-    public void ShowPoints(bool on) => _shown["Points"] = on;
-    public void ShowText(bool on) => _shown["Text"] = on;
-    public void ShowAnnotations(bool on) => _shown["Annotations"] = on;
-    public void ShowLights(bool on) => _shown["Lights"] = on;
+    // The display mode and what is shown cannot change depths where nothing is drawn.
+    public void SetDisplayMode(Guid modeId) { }
+    public void ShowIsocurves(bool on) { }
+    public void ShowMeshWires(bool on) { }
+    public void ShowCurves(bool on) { }
+    public void ShowPoints(bool on) { }
+    public void ShowText(bool on) { }
+    public void ShowAnnotations(bool on) { }
+    public void ShowLights(bool on) { }
 
     public float MinZ() => _near;
     public float MaxZ() => _far;

@@ -10,7 +10,7 @@ public class ModelComponent
     public Guid Id { get; set; }
     public string Name { get; set; } = string.Empty;
     public int Index { get; set; } = -1;
-    public bool IsDeleted { get; internal set; }
+    public bool IsDeleted { get; }
 }
 
 public sealed class Layer : ModelComponent
@@ -70,9 +70,7 @@ public sealed class Layer : ModelComponent
 
 public enum TextureType
 {
-    None = 0,
     Bitmap = 1,
-    Bump = 2,
     Transparency = 3,
 }
 
@@ -84,10 +82,10 @@ public class Texture
 
 public class Material : ModelComponent
 {
-    private readonly Dictionary<TextureType, Texture> _textures = new();
-
     public Color DiffuseColor { get; set; } = Color.White;
     public double Transparency { get; set; }
+
+    private readonly Dictionary<TextureType, Texture> _textures = new();
 
     public bool SetTexture(Texture texture, TextureType which)
     {
@@ -97,24 +95,21 @@ public class Material : ModelComponent
         return true;
     }
 
-    public bool SetBitmapTexture(string filename) => SetTexture(new Texture { FileName = filename }, TextureType.Bitmap);
-
     internal Texture? GetTexture(TextureType which) => _textures.TryGetValue(which, out var texture) ? texture : null;
+
+    public bool SetBitmapTexture(string filename) => SetTexture(new Texture { FileName = filename }, TextureType.Bitmap);
 }
 
 public enum InstanceDefinitionLayerStyle
 {
     None = 0,
-    Active = 1,
-    Reference = 2,
 }
 
 public sealed class InstanceDefinition : ModelComponent
 {
     internal readonly List<RhinoObject> Members = new();
 
-    internal string Description { get; set; } = string.Empty;
-    public InstanceDefinitionLayerStyle LayerStyle { get; internal set; } = InstanceDefinitionLayerStyle.None;
+    public InstanceDefinitionLayerStyle LayerStyle { get; } = InstanceDefinitionLayerStyle.None;
 
     public RhinoObject[] GetObjects() => Members.ToArray();
 }
@@ -212,7 +207,7 @@ public class RhinoObject
         get => _attributes;
         set => _attributes = value.Duplicate();
     }
-    public bool IsDeleted { get; internal set; }
+    public bool IsDeleted { get; }
     public bool IsHidden => !_attributes.Visible;
     /// <summary>True for the objects that make up a block definition.</summary>
     internal bool IsInstanceDefinitionGeometry { get; set; }

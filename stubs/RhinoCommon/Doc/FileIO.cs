@@ -1,11 +1,10 @@
 // Stand-in for RhinoCommon (Rhino is not rebuilt here): a .3dm file read through Rhino3dm into the stand-in's types.
-using System.Collections;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 
 namespace Rhino.FileIO;
 
-public class File3dm : IDisposable
+public class File3dm
 {
     private readonly List<InstanceDefinitionGeometry> _definitions;
 
@@ -21,10 +20,6 @@ public class File3dm : IDisposable
 
     /// <summary>Reads the file; null when Rhino3dm cannot read it.</summary>
     public static File3dm? Read(string path) => ThreeDmReader.ReadFile(path);
-
-    public void Dispose()
-    {
-    }
 }
 
 public class File3dmObject
@@ -39,7 +34,7 @@ public class File3dmObject
     public ObjectAttributes Attributes { get; }
 }
 
-public class File3dmObjectTable : IEnumerable<File3dmObject>
+public class File3dmObjectTable
 {
     private readonly List<File3dmObject> _objects;
 
@@ -49,6 +44,4 @@ public class File3dmObjectTable : IEnumerable<File3dmObject>
     }
 
     public IEnumerator<File3dmObject> GetEnumerator() => _objects.GetEnumerator();
-
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -4,19 +4,16 @@ using Rhino.Geometry;
 
 namespace Rhino.Render;
 
-public class RenderContent
-{
-    public Guid Id { get; } = Guid.NewGuid();
-    public string Name { get; set; } = string.Empty;
-}
-
-public class RenderMaterial : RenderContent
+public class RenderMaterial
 {
     private RenderMaterial(Material material)
     {
         SimulatedMaterial = material;
         Name = material.Name;
     }
+
+    public Guid Id { get; } = Guid.NewGuid();
+    public string Name { get; set; }
 
     /// <summary>The plain material this render material was made from.</summary>
     internal Material SimulatedMaterial { get; }

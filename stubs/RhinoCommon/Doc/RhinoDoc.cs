@@ -37,8 +37,6 @@ public enum UnitSystem
 
 public static class RhinoMath
 {
-    public const double UnsetValue = -1.23432101234321e+308;
-
     /// <summary>Length of one unit in metres; None and custom units count as metres.</summary>
     public static double MetersPerUnit(UnitSystem units) => units switch
     {
@@ -82,7 +80,7 @@ public sealed class RhinoDoc
         RenderMaterials = new RenderMaterialTable();
         InstanceDefinitions = new InstanceDefinitionTable(this);
         Strings = new StringTable();
-        Views = new ViewTable(this);
+        Views = new ViewTable();
         NamedViews = new NamedViewTable();
     }
 

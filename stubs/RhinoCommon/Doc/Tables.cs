@@ -87,7 +87,7 @@ public sealed class LayerTable : IEnumerable<Layer>
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-public sealed class MaterialTable : IEnumerable<Material>
+public sealed class MaterialTable
 {
     private readonly List<Material> _materials = new();
 
@@ -109,8 +109,6 @@ public sealed class MaterialTable : IEnumerable<Material>
     }
 
     public IEnumerator<Material> GetEnumerator() => _materials.GetEnumerator();
-
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
 public sealed class RenderMaterialTable : IEnumerable<RenderMaterial>
@@ -179,35 +177,16 @@ public sealed class NamedViewTable
     }
 }
 
-public sealed class ViewTable : IEnumerable<RhinoView>
+public sealed class ViewTable
 {
-    private readonly RhinoDoc _doc;
     private readonly List<RhinoView> _views = new();
     private RhinoView? _activeView;
 
-    internal ViewTable(RhinoDoc doc)
-    {
-        _doc = doc;
-    }
+    public RhinoView? ActiveView => _activeView;
 
-    public RhinoView? ActiveView
-    {
-        get => _activeView;
-        set
-        {
-            if (value is null || _views.Contains(value))
-                _activeView = value;
-        }
-    }
-
-    /// <summary>How many times the document's views were asked to redraw.</summary>
-    internal int RedrawCount { get; private set; }
-
+    // Nothing is drawn: the views have no window.
     public void Redraw()
     {
-        RedrawCount++;
-        foreach (var view in _views)
-            view.Redraw();
     }
 
     /// <summary>Adds a layout page of the given paper size (in document units) and returns it.</summary>
@@ -236,8 +215,6 @@ public sealed class ViewTable : IEnumerable<RhinoView>
         _views.Find(v => v is not RhinoPageView && string.Equals(v.MainViewport.Name, name, StringComparison.OrdinalIgnoreCase));
 
     public IEnumerator<RhinoView> GetEnumerator() => _views.ToList().GetEnumerator();
-
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
 public sealed class InstanceDefinitionTable
@@ -266,10 +243,10 @@ public sealed class InstanceDefinitionTable
     /// </summary>
     public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
     {
-        return Add(Guid.Empty, name, description, basePoint, geometry, attributes);
+        return Add(Guid.Empty, name, basePoint, geometry, attributes);
     }
 
-    internal int Add(Guid id, string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
+    internal int Add(Guid id, string name, Point3d basePoint, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
     {
         if (string.IsNullOrWhiteSpace(name) || Find(name) is not null || geometry is null)
             return -1;
@@ -282,7 +259,6 @@ public sealed class InstanceDefinitionTable
         {
             Id = id == Guid.Empty || _definitions.Exists(d => d.Id == id) ? Guid.NewGuid() : id,
             Name = name,
-            Description = description ?? string.Empty,
             Index = _definitions.Count,
         };
         var toOrigin = Transform.Translation(Point3d.Origin - basePoint);
@@ -303,7 +279,7 @@ public sealed class InstanceDefinitionTable
     }
 }
 
-public sealed class ObjectTable : IEnumerable<RhinoObject>
+public sealed class ObjectTable
 {
     private readonly RhinoDoc _doc;
     private readonly List<RhinoObject> _objects = new();
@@ -424,6 +400,4 @@ public sealed class ObjectTable : IEnumerable<RhinoObject>
     /// <summary>Like Rhino: model objects that are neither deleted nor hidden.</summary>
     public IEnumerator<RhinoObject> GetEnumerator() =>
         _objects.Where(o => !o.IsDeleted && !o.IsHidden && !o.IsInstanceDefinitionGeometry).ToList().GetEnumerator();
-
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

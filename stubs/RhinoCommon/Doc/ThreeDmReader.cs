@@ -93,7 +93,7 @@ internal static class ThreeDmReader
                 attributes.Add(ConvertAttributes(member.Attributes));
             }
             if (geometry.Count > 0)
-                doc.InstanceDefinitions.Add(source.Id, source.Name, source.Description, Point3d.Origin, geometry, attributes);
+                doc.InstanceDefinitions.Add(source.Id, source.Name, Point3d.Origin, geometry, attributes);
         }
 
         foreach (var item in file.Objects)

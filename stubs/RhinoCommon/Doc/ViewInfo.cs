@@ -12,7 +12,7 @@ public class ViewInfo
         Viewport = viewport;
     }
 
-    public string Name { get; set; }
+    public string Name { get; }
 
     public ViewportInfo Viewport { get; }
 }

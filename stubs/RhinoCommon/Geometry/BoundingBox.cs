@@ -11,9 +11,9 @@ public struct BoundingBox
 
     public static BoundingBox Unset => new(Point3d.Unset, Point3d.Unset);
 
-    public Point3d Min { get; set; }
+    public Point3d Min { get; }
 
-    public Point3d Max { get; set; }
+    public Point3d Max { get; }
 
     public readonly Point3d Center => new((Min.X + Max.X) * 0.5, (Min.Y + Max.Y) * 0.5, (Min.Z + Max.Z) * 0.5);
 

@@ -1,6 +1,4 @@
 // Stand-in for RhinoCommon (Rhino is not rebuilt here): a point in 3-D space with plain arithmetic.
-using System.Globalization;
-
 namespace Rhino.Geometry;
 
 public struct Point3d
@@ -58,9 +56,6 @@ public struct Point3d
 
     public static Vector3d operator -(Point3d point1, Point3d point2)
         => new(point1.X - point2.X, point1.Y - point2.Y, point1.Z - point2.Z);
-
-    public override readonly string ToString()
-        => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
 
     internal static bool IsValidDouble(double value)
         => value != UnsetValue && double.IsFinite(value);

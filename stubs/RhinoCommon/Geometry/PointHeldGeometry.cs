@@ -8,8 +8,6 @@ public class Curve : GeometryBase
 
     public Curve(IEnumerable<Point3d> points) => _points = points.ToList();
 
-    internal IReadOnlyList<Point3d> Points => _points;
-
     public override BoundingBox GetBoundingBox(bool accurate) => BoundingBox.FromPoints(_points);
 
     public override bool Transform(Transform xform) => PointHeld.Transform(_points, xform);
@@ -52,8 +50,6 @@ public class Brep : GeometryBase
     private readonly List<Point3d> _points;
 
     public Brep(IEnumerable<Point3d> points) => _points = points.ToList();
-
-    internal IReadOnlyList<Point3d> Points => _points;
 
     public override BoundingBox GetBoundingBox(bool accurate) => BoundingBox.FromPoints(_points);
 

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 
 namespace Rhino.Geometry;
 
-public struct Transform : IEquatable<Transform>
+public struct Transform
 {
     // Row-major cells; the default value is the zero matrix, as in Rhino.
     private Cells _cells;
@@ -103,16 +103,6 @@ public struct Transform : IEquatable<Transform>
         }
 
         return true;
-    }
-
-    public override readonly bool Equals(object? obj) => obj is Transform other && Equals(other);
-
-    public override readonly int GetHashCode()
-    {
-        var hash = new HashCode();
-        for (var i = 0; i < 16; i++)
-            hash.Add(_cells[i]);
-        return hash.ToHashCode();
     }
 
     private static int Index(int row, int column)

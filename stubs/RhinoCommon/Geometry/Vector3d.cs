@@ -1,6 +1,4 @@
 // Stand-in for RhinoCommon (Rhino is not rebuilt here): a direction in 3-D space.
-using System.Globalization;
-
 namespace Rhino.Geometry;
 
 public struct Vector3d
@@ -12,11 +10,11 @@ public struct Vector3d
         Z = z;
     }
 
-    public double X { get; set; }
+    public double X { get; }
 
-    public double Y { get; set; }
+    public double Y { get; }
 
-    public double Z { get; set; }
+    public double Z { get; }
 
     public static Vector3d ZAxis => new(0, 0, 1);
 
@@ -31,7 +29,4 @@ public struct Vector3d
         var length = Length;
         return length > 0 && double.IsFinite(length) ? new Vector3d(X / length, Y / length, Z / length) : default;
     }
-
-    public override readonly string ToString()
-        => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
 }
