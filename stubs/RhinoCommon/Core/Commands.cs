@@ -37,6 +37,8 @@ namespace Rhino.Commands
     {
         private static readonly object Gate = new();
         private static readonly Dictionary<string, (PlugIn PlugIn, Command Command)> Registered = new(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Rhino's own commands that the stand-in has: only those a user needs to make what the plug-in reads.</summary>
+        private static readonly Dictionary<string, Command> BuiltIn = new(StringComparer.OrdinalIgnoreCase) { ["Layout"] = new LayoutCommand() };
         private static int _running;
 
         public abstract string EnglishName { get; }
@@ -62,7 +64,7 @@ namespace Rhino.Commands
         {
             lock (Gate)
             {
-                return Registered.TryGetValue(englishName, out var entry) ? entry.Command : null;
+                return Registered.TryGetValue(englishName, out var entry) ? entry.Command : BuiltIn.GetValueOrDefault(englishName);
             }
         }
 
