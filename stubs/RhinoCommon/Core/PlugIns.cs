@@ -11,7 +11,6 @@ namespace Rhino.PlugIns
 
     public enum PlugInLoadTime
     {
-        WhenNeeded,
         AtStartup,
     }
 
@@ -42,7 +41,7 @@ namespace Rhino.PlugIns
 
         public PersistentSettings Settings { get; }
 
-        public virtual PlugInLoadTime LoadTime => PlugInLoadTime.WhenNeeded;
+        public virtual PlugInLoadTime LoadTime { get; }
 
         protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
 

@@ -95,8 +95,6 @@ public class Material : ModelComponent
         return true;
     }
 
-    internal Texture? GetTexture(TextureType which) => _textures.TryGetValue(which, out var texture) ? texture : null;
-
     public bool SetBitmapTexture(string filename) => SetTexture(new Texture { FileName = filename }, TextureType.Bitmap);
 }
 
@@ -118,15 +116,12 @@ public enum ObjectColorSource
 {
     ColorFromLayer = 0,
     ColorFromObject = 1,
-    ColorFromMaterial = 2,
-    ColorFromParent = 3,
 }
 
 public enum ObjectMaterialSource
 {
     MaterialFromLayer = 0,
     MaterialFromObject = 1,
-    MaterialFromParent = 3,
 }
 
 [Flags]

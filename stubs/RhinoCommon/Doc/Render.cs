@@ -22,23 +22,8 @@ public class RenderMaterial
         material is null ? null : new RenderMaterial(material);
 }
 
+/// <summary>A texture mapping; the stand-in draws nothing, so it keeps none of the mapping's shape.</summary>
 public class TextureMapping
 {
-    private TextureMapping(Plane plane, Interval dx, Interval dy, Interval dz, bool capped)
-    {
-        Plane = plane;
-        Dx = dx;
-        Dy = dy;
-        Dz = dz;
-        Capped = capped;
-    }
-
-    internal Plane Plane { get; }
-    internal Interval Dx { get; }
-    internal Interval Dy { get; }
-    internal Interval Dz { get; }
-    internal bool Capped { get; }
-
-    public static TextureMapping CreateBoxMapping(Plane plane, Interval dx, Interval dy, Interval dz, bool capped) =>
-        new(plane, dx, dy, dz, capped);
+    public static TextureMapping CreateBoxMapping(Plane plane, Interval dx, Interval dy, Interval dz, bool capped) => new();
 }

@@ -17,7 +17,6 @@ public enum UnitSystem
     Inches = 8,
     Feet = 9,
     Miles = 10,
-    CustomUnits = 11,
     Angstroms = 12,
     Nanometers = 13,
     Decimeters = 14,
@@ -32,7 +31,6 @@ public enum UnitSystem
     AstronomicalUnits = 23,
     LightYears = 24,
     Parsecs = 25,
-    Unset = 255,
 }
 
 public static class RhinoMath

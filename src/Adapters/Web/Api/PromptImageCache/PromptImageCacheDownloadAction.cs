@@ -53,8 +53,8 @@ internal sealed class PromptImageCacheDownloadAction : IPromptImageCacheAction
             return PromptImageCacheActionResult.Fail("Download URL must be https.");
         }
 
-        // Only the listed storage hosts or their subdomains are accepted, so a request cannot make
-        // the plugin fetch from any other server.
+        // Only the listed storage hosts or their subdomains, and the storage origin set in
+        // RHINOBANANA_STORAGE_URL, are accepted, so a request cannot make the plugin fetch from any other server.
         if (!configuredOrigin && !IsAllowedDownloadHost(uri.Host))
         {
             return PromptImageCacheActionResult.Fail("Unsupported download host.");

@@ -5,8 +5,9 @@ using RhinoBanana.Adapters.Web.Api.PromptImageCache;
 namespace RhinoBanana.Adapters.Web.Api.SaveFiles
 {
     /// <summary>
-    /// Remote images are fetched over https from the storage hosts only, and credentials go only to
-    /// the Firebase hosts; the configured storage origin, when set, passes both checks.
+    /// Remote images are fetched over https from the Google and Firebase hosts that SaveFilesEndpoint.IsEligibleHost
+    /// passes (other Google API and Firebase hosts among them) and the prompt-image storage hosts; credentials go only
+    /// to the former. The storage origin set in RHINOBANANA_STORAGE_URL passes both checks, over http too.
     /// </summary>
     internal static class SaveFilesRemotePolicy
     {
