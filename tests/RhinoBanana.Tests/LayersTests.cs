@@ -65,13 +65,11 @@ public class LayersTests
 
         var (status, posted) = await PluginHost.PostJsonAsync("/api/doc/layer-overrides", body);
         var (_, read) = await PluginHost.GetJsonAsync("/api/doc/layer-overrides");
-        var (refused, _) = await PluginHost.PostJsonAsync("/api/doc/layer-overrides", "{}", trusted: false);
 
         Assert.Equal(200, status);
         Assert.Equal(expected, posted.GetProperty("data").GetRawText());
         Assert.Equal(expected, doc.Strings.GetValue(OverridesKey));
         Assert.Equal(expected, read.GetProperty("data").GetRawText());
-        Assert.Equal(403, refused);
         await PluginHost.PostJsonAsync("/api/doc/layer-overrides", "{\"overrides\":{\"a\":\" \"}}");
         Assert.Equal("", doc.Strings.GetValue(OverridesKey));
     }

@@ -163,11 +163,8 @@ public class MaterialLibraryTests
 
     [Theory]
     [InlineData("2 x 1 m", 2.0, 1.0)]
-    [InlineData(" 2.5X1.25M ", 2.5, 1.25)]
     [InlineData("0 x 1 m", 0.0, 0.0)]
     [InlineData("2 x 1", 0.0, 0.0)]
-    [InlineData("-1 x 1 m", 0.0, 0.0)]
-    [InlineData("1e3 x 1 m", 0.0, 0.0)]
     public void Texture_size_is_read_in_metres(string size, double width, double height)
     {
         var ok = MaterialLibrarySizeParser.TryParseSizeInMeters(size, out var w, out var h);

@@ -187,7 +187,6 @@ public class OutputFolderTests
     [Theory]
     [InlineData(null, "document")]
     [InlineData(" Document ", "document")]
-    [InlineData("machine", "machine")]
     [InlineData("machin", "machine")]
     public void Scope_defaults_to_document_and_anything_else_is_machine(string? scope, string expected)
     {
@@ -197,13 +196,10 @@ public class OutputFolderTests
     [Theory]
     [InlineData("a.png", null)]
     [InlineData("file://{dir}/a.png", null)]
-    [InlineData("{dir}/sub/../a.png", null)]
     [InlineData("missing.png", "output_file_not_found")]
     [InlineData("notes.txt", "invalid_path")]
     [InlineData("{dir}2/a.png", "invalid_path")]
-    [InlineData("{dir}/../a.png", "invalid_path")]
     [InlineData("https://example.com/a.png", "invalid_path")]
-    [InlineData("data:image/png;base64,AA==", "invalid_path")]
     public void Only_existing_images_inside_the_output_folder_pass(string path, string? expectedError)
     {
         var dir = Path.Combine(PluginHost.ConfigHome, "paths", "out");

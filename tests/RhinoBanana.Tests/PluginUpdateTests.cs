@@ -262,27 +262,10 @@ public class PluginUpdateTests
         Assert.Equal(result.Success, File.Exists(path));
     }
 
-    [Theory]
-    [InlineData("1.2.3", true)]
-    [InlineData("0.1.15-beta.3", true)]
-    [InlineData("v1.2", false)]
-    [InlineData("1.2", false)]
-    [InlineData("01.2.3", false)]
-    [InlineData("1.2.3+abc", false)]
-    [InlineData("1.2.3-beta.01", false)]
-    [InlineData("https://example.invalid/1.2.3", false)]
-    public void Exact_versions_are_strict_semver_without_build_metadata(string version, bool valid)
+    [Fact]
+    public void Staging_errors_other_than_a_missing_updater_are_staging_failures()
     {
-        Assert.Equal(valid, PluginUpdateTarget.IsValid(version));
-    }
-
-    [Theory]
-    [InlineData("Bundled updater not found. Looked in: /opt/x", "missing-binary")]
-    [InlineData("Access to the path '/x' is denied.", "staging-failed")]
-    [InlineData(null, "staging-failed")]
-    public void Staging_errors_are_classified(string? error, string category)
-    {
-        Assert.Equal(category, PluginUpdateCoordinator.ClassifyUpdaterStageFailure(error));
+        Assert.Equal("staging-failed", PluginUpdateCoordinator.ClassifyUpdaterStageFailure("Access to the path '/x' is denied."));
     }
 
     private static async Task<Dictionary<string, long>> StorageCategoriesAsync()

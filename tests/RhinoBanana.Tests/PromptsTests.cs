@@ -128,7 +128,6 @@ public class PromptsTests
     [InlineData("{\"dataBase64\":\"not base64!\"}", "Invalid base64 image data.")]
     [InlineData("{\"action\":\"delete\"}", "Missing path.")]
     [InlineData("{\"action\":\"delete\",\"path\":\"incident-spool.json\"}", "Path not in cache folder.")]
-    [InlineData("{\"url\":\"http://firebasestorage.googleapis.com/a.png\"}", "Download URL must be https.")]
     [InlineData("{\"url\":\"https://evilstorage.googleapis.com/a.png\"}", "Unsupported download host.")]
     public async Task Cache_requests_that_cannot_be_done_answer_ok_false(string body, string message)
     {

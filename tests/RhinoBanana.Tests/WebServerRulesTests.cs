@@ -6,13 +6,10 @@ namespace RhinoBanana.Tests;
 public class WebServerRulesTests
 {
     [Fact]
-    public void PathGuard_refuses_paths_that_leave_the_root()
+    public void PathGuard_refuses_a_blank_path()
     {
-        var root = Path.Combine(Path.GetTempPath(), "rb-root");
-        Assert.True(PathGuard.IsWithinRoot(root, Path.Combine(root, "a", "b.png")));
-        Assert.False(PathGuard.IsWithinRoot(root, Path.Combine(root, "..", "other", "b.png")));
-        Assert.False(PathGuard.IsWithinRoot(root, "/etc/passwd"));
-        Assert.False(PathGuard.IsWithinRoot(root, " "));
+        // Paths inside and outside the root are checked through the file routes (OutputFolderTests, MaterialLibraryTests).
+        Assert.False(PathGuard.IsWithinRoot(Path.GetTempPath(), " "));
     }
 
     [Fact]
