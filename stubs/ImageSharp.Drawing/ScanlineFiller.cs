@@ -41,11 +41,6 @@ internal static class ScanlineFiller
                 crossings.Clear();
                 foreach (var e in active)
                 {
-                    if (Math.Min(e.From.Y, e.To.Y) > sy)
-                    {
-                        continue;
-                    }
-
                     var x = e.From.X + (sy - e.From.Y) * (e.To.X - e.From.X) / (e.To.Y - e.From.Y);
                     crossings.Add((x, e.To.Y > e.From.Y ? 1 : -1));
                 }

@@ -6,6 +6,7 @@ using RhinoBanana.Adapters.Web.Api;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
+using static RhinoBanana.Tests.LibraryData;
 
 namespace RhinoBanana.Tests;
 
@@ -216,10 +217,4 @@ public class OutputFolderTests
     }
 
     internal static string Json(object value) => JsonSerializer.Serialize(value);
-
-    internal static JsonElement Data(JsonElement body)
-    {
-        Assert.True(body.GetProperty("ok").GetBoolean(), body.ToString());
-        return body.GetProperty("data");
-    }
 }

@@ -97,7 +97,7 @@ public class PeopleProxyTests
         return (PluginHost.Console.ToString()[start..], doc);
     }
 
-    private static InstanceObject[] Instances(RhinoDoc doc) =>
+    internal static InstanceObject[] Instances(RhinoDoc doc) =>
         doc.Objects.GetObjectList(new ObjectEnumeratorSettings { ObjectTypeFilter = ObjectType.InstanceReference }).Cast<InstanceObject>().ToArray();
 
     /// <summary>The block origin lands on the point, turned about Z only and scaled uniformly in [0.93, 1.07).</summary>

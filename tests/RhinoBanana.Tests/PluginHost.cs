@@ -28,7 +28,6 @@ internal static class PluginHost
     {
         Directory.CreateDirectory(ConfigHome);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
-        AppContext.SetSwitch("System.Drawing.EnableUnixSupport", true);
     }
 
     internal static string Url => BaseUrl.Value;

@@ -90,7 +90,6 @@ public class PluginUpdateTests
     [Fact]
     public async Task Storage_usage_counts_a_cached_prompt_image_and_assets_in_their_categories()
     {
-        _ = PluginHost.Url;
         var id = Guid.NewGuid().ToString("N");
         var model = Path.Combine(PluginHost.AppData, "Assets", "models", id + ".glb");
         var texture = Path.Combine(PluginHost.AppData, "Assets", "libraries", "textures", id + ".jpg");
@@ -153,36 +152,19 @@ public class PluginUpdateTests
         closed.Start();
         var closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
         closed.Stop();
-        var open = new TcpListener(IPAddress.Loopback, 0);
-        open.Start();
-        var openPort = ((IPEndPoint)open.LocalEndpoint).Port;
-        _ = Task.Run(async () =>
-        {
-            using var client = await open.AcceptTcpClientAsync();
-            var stream = client.GetStream();
-            await stream.ReadAsync(new byte[4096]);
-            await stream.WriteAsync("HTTP/1.1 401 Unauthorized\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
-        });
-        try
-        {
-            Environment.SetEnvironmentVariable("RHINOBANANA_STORAGE_URL", $"http://127.0.0.1:{openPort}/");
-            var (_, reachable) = await PluginHost.GetJsonAsync("/api/network-connectivity");
-            Environment.SetEnvironmentVariable("RHINOBANANA_STORAGE_URL", $"http://127.0.0.1:{closedPort}/");
-            var (_, refused) = await PluginHost.GetJsonAsync("/api/network-connectivity");
+        // The storage replacement answers the probe, which carries no credentials, with 401.
+        using var storage = new LocalStorage(new());
+        var (_, reachable) = await PluginHost.GetJsonAsync("/api/network-connectivity");
+        Environment.SetEnvironmentVariable("RHINOBANANA_STORAGE_URL", $"http://127.0.0.1:{closedPort}/");
+        var (_, refused) = await PluginHost.GetJsonAsync("/api/network-connectivity");
 
-            var ok = Assert.Single(reachable.GetProperty("data").GetProperty("checks").EnumerateArray());
-            Assert.Equal($"127.0.0.1:{openPort}", ok.GetProperty("host").GetString());
-            Assert.True(ok.GetProperty("ok").GetBoolean());
-            Assert.Equal(401, ok.GetProperty("statusCode").GetInt32());
-            var failed = Assert.Single(refused.GetProperty("data").GetProperty("checks").EnumerateArray());
-            Assert.False(failed.GetProperty("ok").GetBoolean());
-            Assert.Equal("ConnectionRefused", failed.GetProperty("socketErrorCode").GetString());
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("RHINOBANANA_STORAGE_URL", null);
-            open.Stop();
-        }
+        var ok = Assert.Single(reachable.GetProperty("data").GetProperty("checks").EnumerateArray());
+        Assert.Equal(new Uri(storage.Url).Authority, ok.GetProperty("host").GetString());
+        Assert.True(ok.GetProperty("ok").GetBoolean());
+        Assert.Equal(401, ok.GetProperty("statusCode").GetInt32());
+        var failed = Assert.Single(refused.GetProperty("data").GetProperty("checks").EnumerateArray());
+        Assert.False(failed.GetProperty("ok").GetBoolean());
+        Assert.Equal("ConnectionRefused", failed.GetProperty("socketErrorCode").GetString());
     }
 
     [Fact]

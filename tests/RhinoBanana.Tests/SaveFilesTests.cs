@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using RhinoBanana.Adapters.Web.Api.SaveFiles;
 using Xunit;
+using static RhinoBanana.Tests.LibraryData;
 using static RhinoBanana.Tests.OutputFolderTests;
 
 namespace RhinoBanana.Tests;

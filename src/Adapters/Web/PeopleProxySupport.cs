@@ -55,7 +55,7 @@ internal static class PeopleProxySupport
     {
       hostPick.SetCommandPrompt("Pick host geometry for people proxies. Press Esc to cancel.");
       hostPick.AcceptNothing(false);
-      hostPick.EnablePreSelect(enable: false, ignoreUnacceptablePreselectedObjects: true);
+      hostPick.EnablePreSelect(preSelect: false, ignoreUnacceptablePreselectedObjects: true);
       hostPick.SubObjectSelect = false;
       hostPick.GeometryFilter = ObjectType.Curve | ObjectType.Surface | ObjectType.PolysrfFilter | ObjectType.Mesh | ObjectType.Extrusion;
 

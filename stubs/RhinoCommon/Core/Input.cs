@@ -172,7 +172,7 @@ namespace Rhino.Input.Custom
         public bool SubObjectSelect { get; set; }
 
         // Nothing is ever preselected in the stand-in: objects are only picked by typing their id.
-        public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects)
+        public void EnablePreSelect(bool preSelect, bool ignoreUnacceptablePreselectedObjects)
         {
         }
 
