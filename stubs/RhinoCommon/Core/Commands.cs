@@ -15,7 +15,6 @@ namespace Rhino.Commands
     public enum RunMode
     {
         Interactive,
-        Scripted,
     }
 
     [Flags]

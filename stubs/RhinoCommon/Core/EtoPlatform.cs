@@ -80,8 +80,6 @@ namespace Rhino.StandIn
 
     internal sealed class OpenFileDialogHandler : ConsoleDialogHandler, OpenFileDialog.IHandler
     {
-        private readonly List<FileFilter> _filters = new();
-
         public string? FileName { get; set; }
 
         public IEnumerable<string> Filenames => FileName == null ? Array.Empty<string>() : new[] { FileName };
@@ -94,11 +92,18 @@ namespace Rhino.StandIn
 
         public Uri? Directory { get; set; }
 
-        public void InsertFilter(int index, FileFilter filter) => _filters.Insert(index, filter);
+        // A typed path is taken whatever its type, so the filters are not kept.
+        public void InsertFilter(int index, FileFilter filter)
+        {
+        }
 
-        public void RemoveFilter(int index) => _filters.RemoveAt(index);
+        public void RemoveFilter(int index)
+        {
+        }
 
-        public void ClearFilters() => _filters.Clear();
+        public void ClearFilters()
+        {
+        }
 
         public DialogResult ShowDialog(Window parent)
         {

@@ -187,7 +187,7 @@ namespace Rhino.Input.Custom
             }
 
             var obj = RhinoDoc.ActiveDoc?.Objects.FindId(id);
-            if (obj == null || obj.IsDeleted)
+            if (obj == null)
             {
                 return (null, $"No object with id {id}.");
             }

@@ -27,12 +27,7 @@ namespace Rhino
                 return false;
             }
 
-            var scripted = words[0].StartsWith('-');
             var name = words[0].TrimStart('-', '_');
-            if (echo)
-            {
-                WriteLine(name);
-            }
 
             var command = Command.Find(name);
             if (command == null)
@@ -44,7 +39,7 @@ namespace Rhino
             var outerAnswers = Host.SwapScriptedAnswers(new Queue<string>(words.Skip(1)));
             try
             {
-                command.Run(RhinoDoc.ActiveDoc!, scripted ? RunMode.Scripted : RunMode.Interactive);
+                command.Run(RhinoDoc.ActiveDoc!, RunMode.Interactive);
             }
             finally
             {

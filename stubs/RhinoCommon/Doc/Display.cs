@@ -26,7 +26,7 @@ internal sealed record ViewportCamera(
     double Far,
     Rectangle ScreenPort)
 {
-    internal double FrustumAspect => Top - Bottom == 0 ? 0 : (Right - Left) / (Top - Bottom);
+    internal double ScreenPortAspect => ScreenPort.Height == 0 ? 0 : ScreenPort.Width / (double)ScreenPort.Height;
 
     internal ViewportCamera WithFrustumAspect(double aspect)
     {
@@ -40,9 +40,9 @@ internal sealed record ViewportCamera(
     /// <summary>A camera at location looking at target; perspective frusta follow the 35 mm lens (24 mm short side).</summary>
     internal static ViewportCamera LookAt(Point3d location, Point3d target, Vector3d upHint, bool perspective, double lens, double parallelHeight, double near, double far, Size size)
     {
-        var direction = Unit(target - location);
-        var right = Unit(Cross(direction, upHint));
-        var up = Cross(right, direction);
+        var direction = (target - location).Unitized();
+        var right = Vector3d.Cross(direction, upHint).Unitized();
+        var up = Vector3d.Cross(right, direction);
         var aspect = size.Height == 0 ? 1 : size.Width / (double)size.Height;
         var halfShort = perspective ? 12.0 * near / lens : parallelHeight / 2;
         var halfHeight = aspect >= 1 ? halfShort : halfShort / aspect;
@@ -55,7 +55,7 @@ internal sealed record ViewportCamera(
     internal Point3d[] CornersAt(double depth)
     {
         var scale = IsPerspective && Near != 0 ? depth / Near : 1.0;
-        var right = Cross(Direction, Up);
+        var right = Vector3d.Cross(Direction, Up);
         var centre = Location + Scaled(Direction, depth);
         var corners = new Point3d[4];
         var index = 0;
@@ -74,15 +74,6 @@ internal sealed record ViewportCamera(
     }
 
     private static Vector3d Scaled(Vector3d v, double s) => new(v.X * s, v.Y * s, v.Z * s);
-
-    private static Vector3d Cross(Vector3d a, Vector3d b) =>
-        new(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
-
-    private static Vector3d Unit(Vector3d v)
-    {
-        var length = Math.Sqrt(v.X * v.X + v.Y * v.Y + v.Z * v.Z);
-        return length > 0 ? new Vector3d(v.X / length, v.Y / length, v.Z / length) : v;
-    }
 }
 
 public class RhinoViewport
@@ -110,11 +101,11 @@ public class RhinoViewport
         set
         {
             var resized = Camera with { ScreenPort = new Rectangle(0, 0, value.Width, value.Height) };
-            Camera = value.Height > 0 ? resized.WithFrustumAspect(value.Width / (double)value.Height) : resized;
+            Camera = value.Height > 0 ? resized.WithFrustumAspect(resized.ScreenPortAspect) : resized;
         }
     }
 
-    public double ScreenPortAspect => Size.Height == 0 ? 0 : Size.Width / (double)Size.Height;
+    public double ScreenPortAspect => Camera.ScreenPortAspect;
 
     public bool IsPerspectiveProjection => Camera.IsPerspective;
 
@@ -189,7 +180,7 @@ public class RhinoView
 
     public RhinoViewport MainViewport { get; }
 
-    public virtual RhinoViewport ActiveViewport => MainViewport;
+    public RhinoViewport ActiveViewport => MainViewport;
 
     // Nothing is drawn: the view has no window.
     public void Redraw()
@@ -243,8 +234,6 @@ public class RhinoPageView : RhinoView
     /// <summary>Pages here have no details, so the page itself is always active.</summary>
     public bool PageIsActive => true;
     public Guid ActiveDetailId => Guid.Empty;
-
-    public override RhinoViewport ActiveViewport => MainViewport;
 
     /// <summary>A bitmap of the asked size filled with the page's display background (grey when asked).</summary>
     public Bitmap? GetPreviewImage(Size size, bool grayScale)

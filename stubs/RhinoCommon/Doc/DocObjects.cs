@@ -85,15 +85,8 @@ public class Material : ModelComponent
     public Color DiffuseColor { get; set; } = Color.White;
     public double Transparency { get; set; }
 
-    private readonly Dictionary<TextureType, Texture> _textures = new();
-
-    public bool SetTexture(Texture texture, TextureType which)
-    {
-        if (texture is null || string.IsNullOrWhiteSpace(texture.FileName))
-            return false;
-        _textures[which] = new Texture { FileName = texture.FileName, Enabled = texture.Enabled };
-        return true;
-    }
+    /// <summary>Nothing is rendered here, so the texture is only checked, not kept.</summary>
+    public bool SetTexture(Texture texture, TextureType which) => texture is not null && !string.IsNullOrWhiteSpace(texture.FileName);
 
     public bool SetBitmapTexture(string filename) => SetTexture(new Texture { FileName = filename }, TextureType.Bitmap);
 }
@@ -186,7 +179,6 @@ public class ObjectEnumeratorSettings
 public class RhinoObject
 {
     internal RhinoDoc? Document;
-    internal readonly Dictionary<int, TextureMapping> TextureMappings = new();
     private ObjectAttributes _attributes;
 
     internal RhinoObject(GeometryBase geometry, ObjectAttributes attributes)
@@ -200,7 +192,7 @@ public class RhinoObject
     public ObjectAttributes Attributes
     {
         get => _attributes;
-        set => _attributes = value.Duplicate();
+        set => _attributes = value;
     }
     public bool IsDeleted { get; }
     public bool IsHidden => !_attributes.Visible;

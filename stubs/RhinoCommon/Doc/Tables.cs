@@ -34,7 +34,7 @@ public sealed class LayerTable : IEnumerable<Layer>
     {
         if (layer is null || string.IsNullOrWhiteSpace(layer.Name))
             return -1;
-        if (_layers.Exists(l => !l.IsDeleted && l.ParentLayerId == layer.ParentLayerId &&
+        if (_layers.Exists(l => l.ParentLayerId == layer.ParentLayerId &&
                                 string.Equals(l.Name, layer.Name, StringComparison.OrdinalIgnoreCase)))
             return -1;
         if (layer.ParentLayerId != Guid.Empty && _layers.Find(l => l.Id == layer.ParentLayerId) is null)
@@ -54,7 +54,7 @@ public sealed class LayerTable : IEnumerable<Layer>
     public bool Modify(Layer newSettings, Guid layerId, bool quiet)
     {
         var index = _layers.FindIndex(l => l.Id == layerId);
-        if (newSettings is null || index < 0 || _layers[index].IsDeleted)
+        if (newSettings is null || index < 0)
             return false;
         var stored = newSettings.Copy();
         stored.Table = this;
@@ -75,7 +75,6 @@ public sealed class LayerTable : IEnumerable<Layer>
         material.Name = renderMaterial.Name;
         var index = _doc.Materials.IndexOf(material);
         layer.RenderMaterialIndex = index >= 0 ? index : _doc.Materials.Add(material);
-        layer.RenderMaterial = renderMaterial;
     }
 
     public IEnumerator<Layer> GetEnumerator()
@@ -200,7 +199,6 @@ public sealed class ViewTable
         }
         var page = new RhinoPageView(title, pageWidth, pageHeight, pageNumber);
         _views.Add(page);
-        _activeView ??= page;
         return page;
     }
 
@@ -231,11 +229,11 @@ public sealed class InstanceDefinitionTable
 
     public InstanceDefinition this[int index] => _definitions[index];
 
-    /// <summary>The live definition of that name (ignoring case), or null.</summary>
+    /// <summary>The definition of that name (ignoring case), or null.</summary>
     public InstanceDefinition? Find(string instanceDefinitionName) =>
-        _definitions.Find(d => !d.IsDeleted && string.Equals(d.Name, instanceDefinitionName, StringComparison.OrdinalIgnoreCase));
+        _definitions.Find(d => string.Equals(d.Name, instanceDefinitionName, StringComparison.OrdinalIgnoreCase));
 
-    internal InstanceDefinition? FindById(Guid id) => _definitions.Find(d => d.Id == id && !d.IsDeleted);
+    internal InstanceDefinition? FindById(Guid id) => _definitions.Find(d => d.Id == id);
 
     /// <summary>
     /// Makes a block definition whose member objects are the given geometry (moved so the base point
@@ -298,15 +296,13 @@ public sealed class ObjectTable
         return Store(geometry, attributes?.Duplicate() ?? new ObjectAttributes(), member: false).Id;
     }
 
-    /// <summary>Places a block instance; Guid.Empty for an index that is not a live definition.</summary>
+    /// <summary>Places a block instance; Guid.Empty for an index that is not a definition.</summary>
     public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform)
     {
         var definitions = _doc.InstanceDefinitions;
         if (instanceDefinitionIndex < 0 || instanceDefinitionIndex >= definitions.Count)
             return Guid.Empty;
         var definition = definitions[instanceDefinitionIndex];
-        if (definition.IsDeleted)
-            return Guid.Empty;
         return Store(new InstanceReferenceGeometry(definition.Id, instanceXform), new ObjectAttributes(), member: false).Id;
     }
 
@@ -328,14 +324,14 @@ public sealed class ObjectTable
         return obj;
     }
 
-    public RhinoObject? FindId(Guid id) => _byId.TryGetValue(id, out var obj) && !obj.IsDeleted ? obj : null;
+    public RhinoObject? FindId(Guid id) => _byId.GetValueOrDefault(id);
 
     /// <summary>Model objects (not block members) on the layer, hidden ones included.</summary>
     public RhinoObject[] FindByLayer(Layer layer)
     {
         if (layer is null)
             return Array.Empty<RhinoObject>();
-        return _objects.Where(o => !o.IsDeleted && !o.IsInstanceDefinitionGeometry && o.Attributes.LayerIndex == layer.Index).ToArray();
+        return _objects.Where(o => !o.IsInstanceDefinitionGeometry && o.Attributes.LayerIndex == layer.Index).ToArray();
     }
 
     /// <summary>
@@ -346,7 +342,6 @@ public sealed class ObjectTable
     {
         settings ??= new ObjectEnumeratorSettings();
         return _objects.Where(o =>
-            !o.IsDeleted &&
             (settings.IdefObjects || !o.IsInstanceDefinitionGeometry) &&
             (o.IsHidden ? settings.HiddenObjects : settings.NormalObjects) &&
             (settings.ObjectTypeFilter == ObjectType.None || (o.ObjectType & settings.ObjectTypeFilter) != 0)).ToList();
@@ -392,12 +387,11 @@ public sealed class ObjectTable
         var stored = obj is null ? null : FindId(obj.Id);
         if (stored is null || mapping is null)
             return false;
-        stored.TextureMappings[channel] = mapping;
         _doc.Modified = true;
         return true;
     }
 
     /// <summary>Like Rhino: model objects that are neither deleted nor hidden.</summary>
     public IEnumerator<RhinoObject> GetEnumerator() =>
-        _objects.Where(o => !o.IsDeleted && !o.IsHidden && !o.IsInstanceDefinitionGeometry).ToList().GetEnumerator();
+        _objects.Where(o => !o.IsHidden && !o.IsInstanceDefinitionGeometry).ToList().GetEnumerator();
 }

@@ -39,12 +39,11 @@ public class ViewportInfo
 
     public Rectangle ScreenPort => Camera.ScreenPort;
 
-    public double ScreenPortAspect => Camera.ScreenPort.Height == 0 ? 0 : Math.Abs(Camera.ScreenPort.Width / (double)Camera.ScreenPort.Height);
+    public double ScreenPortAspect => Camera.ScreenPortAspect;
 
     /// <summary>Width over height of the frustum; setting it keeps the height and centre and changes the width.</summary>
     public double FrustumAspect
     {
-        get => Camera.FrustumAspect;
         set => Camera = Camera.WithFrustumAspect(value);
     }
 

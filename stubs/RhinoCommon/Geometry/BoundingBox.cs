@@ -23,15 +23,7 @@ public struct BoundingBox
         => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
 
     public static BoundingBox Union(BoundingBox a, BoundingBox b)
-    {
-        if (!a.IsValid)
-            return b;
-        if (!b.IsValid)
-            return a;
-        return new BoundingBox(
-            new Point3d(Math.Min(a.Min.X, b.Min.X), Math.Min(a.Min.Y, b.Min.Y), Math.Min(a.Min.Z, b.Min.Z)),
-            new Point3d(Math.Max(a.Max.X, b.Max.X), Math.Max(a.Max.Y, b.Max.Y), Math.Max(a.Max.Z, b.Max.Z)));
-    }
+        => !a.IsValid ? b : !b.IsValid ? a : FromPoints(new[] { a.Min, a.Max, b.Min, b.Max });
 
     // Replaces the box with the box around its eight transformed corners.
     public bool Transform(Transform xform)

@@ -72,16 +72,7 @@ public class Mesh : GeometryBase
     // recomputes the vertex normals.
     public void Weld(double angleToleranceRadians)
     {
-        var faceNormalsAtVertex = new Vector3d[Vertices.Items.Count];
-        foreach (var face in Faces.Items)
-        {
-            var normal = MeshFaceList.FaceNormal(face, Vertices.Items);
-            foreach (var index in MeshFaceList.Corners(face))
-            {
-                if ((uint)index < (uint)faceNormalsAtVertex.Length)
-                    faceNormalsAtVertex[index] = Add(faceNormalsAtVertex[index], normal);
-            }
-        }
+        var faceNormalsAtVertex = MeshVertexNormalList.SumFaceNormals(this);
 
         var map = new int[Vertices.Items.Count];
         var kept = new List<int>();
@@ -121,12 +112,7 @@ public class Mesh : GeometryBase
     // Moves the vertices; normals follow the inverse transpose of the linear part and are unitized again.
     public override bool Transform(Transform xform)
     {
-        for (var i = 0; i < Vertices.Items.Count; i++)
-        {
-            var p = Vertices.Items[i];
-            p.Transform(xform);
-            Vertices.Items[i] = p;
-        }
+        PointHeld.Transform(Vertices.Items, xform);
 
         double a = xform[0, 0], b = xform[0, 1], c = xform[0, 2];
         double d = xform[1, 0], e = xform[1, 1], f = xform[1, 2];
@@ -212,8 +198,6 @@ public class Mesh : GeometryBase
         Faces.Items.Clear();
         Faces.Items.AddRange(faces);
     }
-
-    private static Vector3d Add(Vector3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
 
     private static double AngleBetween(Vector3d a, Vector3d b)
     {

@@ -21,9 +21,17 @@ public class MeshVertexNormalList
     // uses gets the zero vector.
     public bool ComputeNormals()
     {
-        var vertices = _mesh.Vertices.Items;
+        Items.Clear();
+        Items.AddRange(SumFaceNormals(_mesh).Select(sum => sum.Unitized()));
+        return _mesh.Faces.Items.Count > 0;
+    }
+
+    // At each vertex, the sum of the (area-weighted) normals of the faces around it.
+    internal static Vector3d[] SumFaceNormals(Mesh mesh)
+    {
+        var vertices = mesh.Vertices.Items;
         var sums = new Vector3d[vertices.Count];
-        foreach (var face in _mesh.Faces.Items)
+        foreach (var face in mesh.Faces.Items)
         {
             var normal = MeshFaceList.FaceNormal(face, vertices);
             foreach (var index in MeshFaceList.Corners(face))
@@ -33,8 +41,6 @@ public class MeshVertexNormalList
             }
         }
 
-        Items.Clear();
-        Items.AddRange(sums.Select(sum => sum.Unitized()));
-        return _mesh.Faces.Items.Count > 0;
+        return sums;
     }
 }
