@@ -56,6 +56,22 @@ public class LayersTests
     }
 
     [Fact]
+    public async Task A_linked_block_instance_lists_its_own_layer()
+    {
+        var doc = RhinoDoc.CreateHeadless(null);
+        var site = doc.Layers.Add(new Layer { Name = "Site", Color = Color.Red });
+        var block = doc.InstanceDefinitions.Add("Linked", "", Point3d.Origin, new GeometryBase[] { new Brep(new[] { new Point3d(0, 0, 0), new Point3d(1, 1, 1) }) }, new ObjectAttributes[0]);
+        doc.InstanceDefinitions[block].LayerStyle = InstanceDefinitionLayerStyle.Reference;
+        var instance = doc.Objects.FindId(doc.Objects.AddInstanceObject(block, Transform.Identity))!;
+        doc.Objects.ModifyAttributes(instance, new ObjectAttributes { LayerIndex = site }, true);
+        using var active = new ActiveDoc(doc);
+
+        var data = (await PluginHost.GetJsonAsync("/api/layers")).Body.GetProperty("data");
+
+        Assert.Equal("Site", Assert.Single(data.GetProperty("layers").EnumerateArray()).GetProperty("name").GetString());
+    }
+
+    [Fact]
     public async Task Layer_overrides_are_normalised_stored_and_read_back()
     {
         using var active = new ActiveDoc(RhinoDoc.CreateHeadless(null));

@@ -98,10 +98,6 @@ internal static class LayerQuery
                 // and its children are not walked.
                 if (definition.LayerStyle != InstanceDefinitionLayerStyle.None)
                 {
-                    if (!IsMaterialRelevantObjectType(obj.ObjectType))
-                    {
-                        return;
-                    }
                     // A missing attributes object yields -1, which AddLayerIndex drops.
                     AddLayerIndex(obj.Attributes?.LayerIndex ?? -1, indices);
                     return;

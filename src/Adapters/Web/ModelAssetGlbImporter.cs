@@ -271,10 +271,10 @@ internal static class ModelAssetGlbImporter
             }
         }
 
-        // Any primitive that has a material must supply the TEXCOORD set chosen by its base colour
-        // texture, even when that material has no texture (texCoord defaults to 0).
+        // A primitive whose material has a base colour texture must supply the TEXCOORD set that
+        // texture chooses (texCoord defaults to 0); -1 means no texture coordinates are needed.
         logicalMaterialIndex = -1;
-        var texCoordSet = 0;
+        var texCoordSet = -1;
         if (primitive.TryGetProperty("material", out var materialElement) &&
             materialElement.ValueKind == JsonValueKind.Number &&
             materialElement.TryGetInt32(out var parsedMaterialIndex))
@@ -286,11 +286,14 @@ internal static class ModelAssetGlbImporter
             }
 
             // A negative texCoord from the file is treated as set 0.
-            texCoordSet = Math.Max(0, materialForPrimitive.BaseColorTexCoord);
+            if (materialForPrimitive.BaseColorTextureIndex >= 0)
+            {
+                texCoordSet = Math.Max(0, materialForPrimitive.BaseColorTexCoord);
+            }
         }
 
         float[]? texCoords = null;
-        if (logicalMaterialIndex >= 0)
+        if (texCoordSet >= 0)
         {
             var texCoordSemantic = $"TEXCOORD_{texCoordSet}";
             if (!TryGetAttributeAccessorIndex(attributes, texCoordSemantic, out var texCoordAccessor, out error))
@@ -347,6 +350,9 @@ internal static class ModelAssetGlbImporter
         }
 
         var world = instance.WorldTransform;
+        // A mirroring transform (negative determinant) turns faces inside out unless the winding
+        // is reversed.
+        var mirrored = world.Determinant3x3 < 0.0;
         var built = new Mesh();
         // Vertices are added in accessor order so that glTF indices map directly to Rhino vertex
         // indices in AddFace.
@@ -396,7 +402,7 @@ internal static class ModelAssetGlbImporter
                 return false;
             }
 
-            built.Faces.AddFace(a, b, c);
+            built.Faces.AddFace(a, mirrored ? c : b, mirrored ? b : c);
         }
 
         // Computed only when normals are missing, so normals taken from the file are kept.
@@ -2292,6 +2298,11 @@ internal static class ModelAssetGlbImporter
 
             return (tx, ty, tz);
         }
+
+        internal double Determinant3x3 =>
+            _m[0] * (_m[5] * _m[10] - _m[9] * _m[6]) -
+            _m[4] * (_m[1] * _m[10] - _m[9] * _m[2]) +
+            _m[8] * (_m[1] * _m[6] - _m[5] * _m[2]);
 
         /// <summary>
         /// Direction transform ignores translation and w. Non-uniform scale gives normals that are

@@ -94,13 +94,16 @@ public class Material : ModelComponent
 public enum InstanceDefinitionLayerStyle
 {
     None = 0,
+    Active = 1,
+    Reference = 2,
 }
 
 public sealed class InstanceDefinition : ModelComponent
 {
     internal readonly List<RhinoObject> Members = new();
 
-    public InstanceDefinitionLayerStyle LayerStyle { get; } = InstanceDefinitionLayerStyle.None;
+    /// <summary>Set by whoever links the block (a test here); a new definition is not linked.</summary>
+    public InstanceDefinitionLayerStyle LayerStyle { get; set; } = InstanceDefinitionLayerStyle.None;
 
     public RhinoObject[] GetObjects() => Members.ToArray();
 }

@@ -213,8 +213,8 @@ internal sealed class LayersEndpoint : ApiEndpointBase
     }
 
     /// <summary>
-    /// Counts only objects that are not deleted and are of a material-relevant type; any failure
-    /// gives 0, which drops the layer from the list.
+    /// Counts only objects that are not deleted and are of a material-relevant type or linked block
+    /// instances; any failure gives 0, which drops the layer from the list.
     /// </summary>
     private static int CountObjectsOnLayer(RhinoDoc doc, Rhino.DocObjects.Layer layer)
     {
@@ -231,8 +231,10 @@ internal sealed class LayersEndpoint : ApiEndpointBase
                 if (rhinoObject == null || rhinoObject.IsDeleted)
                     continue;
 
+                // A linked block instance counts on its own layer, as LayerQuery records it.
                 var objectType = rhinoObject.ObjectType;
-                if (LayerQuery.IsMaterialRelevantObjectType(objectType))
+                if (LayerQuery.IsMaterialRelevantObjectType(objectType) ||
+                    rhinoObject is Rhino.DocObjects.InstanceObject { InstanceDefinition.LayerStyle: not Rhino.DocObjects.InstanceDefinitionLayerStyle.None })
                     count++;
             }
 

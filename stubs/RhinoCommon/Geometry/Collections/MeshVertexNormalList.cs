@@ -11,6 +11,8 @@ public class MeshVertexNormalList
 
     public int Count => Items.Count;
 
+    public Vector3d this[int index] => Items[index];
+
     public int Add(float x, float y, float z)
     {
         Items.Add(new Vector3d(x, y, z));
