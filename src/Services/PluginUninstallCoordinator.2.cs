@@ -214,8 +214,10 @@ internal sealed class PluginUninstallCoordinator : IPluginUninstallCoordinator
 
             // Moving the marker to the claimed name is the claim itself. File.Move throws when the
             // destination exists, so when two shutdowns race, only one of them gets past this
-            // line.
+            // line. A move keeps the marker's time, so the claim is stamped now and is not taken
+            // for a stale one by the other shutdown.
             File.Move(markerPath, claimedPath);
+            File.SetLastWriteTimeUtc(claimedPath, DateTime.UtcNow);
         }
         catch
         {
@@ -571,6 +573,12 @@ internal sealed class PluginUninstallCoordinator : IPluginUninstallCoordinator
                         && IsValidWorkspace(pendingRequestId!, out _))
                     {
                         requestId = pendingRequestId;
+                    }
+                    else
+                    {
+                        // Neither the dropped claim nor the marker names a usable request.
+                        requestId = null;
+                        return false;
                     }
                 }
 

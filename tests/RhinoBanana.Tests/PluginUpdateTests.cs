@@ -146,6 +146,44 @@ public class PluginUpdateTests
     }
 
     [Fact]
+    public void A_shutdown_that_claims_an_old_uninstall_request_keeps_a_second_shutdown_from_launching_it_again()
+    {
+        var appData = Path.Combine(PluginHost.ConfigHome, "claim-" + Guid.NewGuid().ToString("N"));
+        var assembly = Path.Combine(Directory.CreateDirectory(Path.Combine(appData, "McNeel", "Rhinoceros", "packages", "8.0", "RhinoBanana", "1.0.0")).FullName, "RhinoBanana.dll");
+        var launches = 0;
+        PluginUninstallCoordinator? second = null;
+        PluginUninstallCoordinatorOptions Options() => new()
+        {
+            ApplicationDataRoot = appData,
+            TemporaryRoot = Path.Combine(appData, "tmp"),
+            AssemblyPath = assembly,
+            StageUpdater = workspace =>
+            {
+                var binary = UpdaterBinaryStager.GetStagedUpdaterBinaryPath(workspace);
+                Directory.CreateDirectory(Path.GetDirectoryName(binary)!);
+                File.WriteAllText(binary, "");
+                return binary;
+            },
+            CreateVisibleLaunch = (_, binary, _) => new System.Diagnostics.ProcessStartInfo(binary),
+            StartProcess = _ =>
+            {
+                // The second Rhino shuts down while the first is still launching the worker.
+                if (++launches == 1)
+                    second!.LaunchPendingUninstallOnShutdown();
+                return true;
+            },
+        };
+        var first = new PluginUninstallCoordinator(Options());
+        second = new PluginUninstallCoordinator(Options());
+        Assert.True(first.Schedule().Scheduled);
+        File.SetLastWriteTimeUtc(Path.Combine(appData, "RhinoBanana", "Updater", "uninstall-request.id"), DateTime.UtcNow.AddMinutes(-5));
+
+        Assert.True(first.LaunchPendingUninstallOnShutdown());
+
+        Assert.Equal(1, launches);
+    }
+
+    [Fact]
     public async Task Network_check_probes_the_configured_storage_host_and_reports_a_closed_port()
     {
         var closed = new TcpListener(IPAddress.Loopback, 0);

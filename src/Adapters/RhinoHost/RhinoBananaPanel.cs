@@ -88,7 +88,17 @@ public sealed class RhinoBananaPanel : Panel, IPanel
         // or load the WebView.
         Content = _fallbackLabel;
         SubscribeIdleRecovery();
-        NavigateToWebUi();
+        try
+        {
+            NavigateToWebUi();
+        }
+        catch
+        {
+            // A panel that fails to build is torn down, so it leaves no WebView, Idle handler or
+            // tracking entry behind.
+            Dispose();
+            throw;
+        }
     }
 
     [System.Runtime.InteropServices.DllImport("user32.dll")]
@@ -334,7 +344,15 @@ public sealed class RhinoBananaPanel : Panel, IPanel
         }
 
         var webView = _webView;
-        if (webView is null || !_hasNavigatedToWebUi)
+        // No WebView means the panel was closed or disposed since this was queued; PanelShown
+        // navigates again when it is shown.
+        if (webView is null)
+        {
+            _surfaceRecoveryQueued = false;
+            return;
+        }
+
+        if (!_hasNavigatedToWebUi)
         {
             _surfaceRecoveryQueued = false;
             // The flag is released before navigating, since NavigateToWebUi does not queue a

@@ -209,9 +209,9 @@ internal static class RhinoOutputDirectoryResolver
         };
 
     /// <summary>
-    /// Returns an absolute path without trailing separators, so "out/" relative to the current
-    /// directory becomes its full path ending in "out". Invalid input gives an empty result and
-    /// sets the error.
+    /// Returns an absolute path without a trailing separator, so "out/" relative to the current
+    /// directory becomes its full path ending in "out"; a root keeps its separator. Invalid input
+    /// gives an empty result and sets the error.
     /// </summary>
     internal static string NormalizeOutputDir(string? input, out string? error)
     {
@@ -225,7 +225,7 @@ internal static class RhinoOutputDirectoryResolver
         try
         {
             var fullPath = Path.GetFullPath(trimmed);
-            return fullPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            return Path.TrimEndingDirectorySeparator(fullPath);
         }
         catch (Exception ex)
         {

@@ -205,6 +205,9 @@ internal static class PeopleProxySupport
       return new List<int>();
     }
 
+    // The model holds native memory, so it is released when this run ends.
+    using var ownedAsset = asset;
+
     var definitions = new List<InstanceDefinitionGeometry>();
     var definitionById = new Dictionary<Guid, InstanceDefinitionGeometry>();
     try

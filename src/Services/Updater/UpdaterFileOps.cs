@@ -27,13 +27,8 @@ internal static class UpdaterFileOps
             WriteIndented = true
         });
         File.WriteAllText(tempPath, json, Encoding.UTF8);
-        // File.Move without overwrite throws when the target exists, hence the delete; between the
-        // two calls the path is briefly absent.
-        if (File.Exists(path))
-        {
-            File.Delete(path);
-        }
-        File.Move(tempPath, path);
+        // The overwriting move replaces the file in one step, so it is never absent.
+        File.Move(tempPath, path, overwrite: true);
     }
 
     /// <summary>

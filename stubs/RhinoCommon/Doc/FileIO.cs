@@ -4,7 +4,7 @@ using Rhino.Geometry;
 
 namespace Rhino.FileIO;
 
-public class File3dm
+public class File3dm : IDisposable
 {
     private readonly List<InstanceDefinitionGeometry> _definitions;
 
@@ -20,6 +20,11 @@ public class File3dm
 
     /// <summary>Reads the file; null when Rhino3dm cannot read it.</summary>
     public static File3dm? Read(string path) => ThreeDmReader.ReadFile(path);
+
+    /// <summary>The model is held in managed memory here, so there is nothing to release.</summary>
+    public void Dispose()
+    {
+    }
 }
 
 public class File3dmObject

@@ -89,9 +89,10 @@ internal sealed class DocOutputImagesEndpoint : ApiEndpointBase
         pathsWithTimes.Add((path, lastWrite));
       }
     }
-    catch
+    catch (Exception ex) when (ex is not OperationCanceledException)
     {
-      // Any enumeration failure returns an empty page rather than a partial list.
+      // Any enumeration failure returns an empty page rather than a partial list; a cancelled
+      // request stops instead.
       pathsWithTimes.Clear();
     }
 

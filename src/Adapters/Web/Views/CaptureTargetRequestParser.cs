@@ -9,7 +9,7 @@ internal static class CaptureTargetRequestParser
 
     /// <summary>
     /// When a targetId is given it takes precedence and must parse; otherwise name and type are
-    /// optional and the method always succeeds, leaving the host object id empty.
+    /// optional and the method always succeeds, leaving the kind empty.
     /// </summary>
     internal static bool TryParse(
         string rawPath,
@@ -18,14 +18,14 @@ internal static class CaptureTargetRequestParser
     {
         if (QueryStringParser.TryGet(rawPath, "targetId", out var targetIdRaw))
         {
-            if (!CaptureTargetIdCodec.TryParse(targetIdRaw, out var name, out var view, out var hostObjectId))
+            if (!CaptureTargetIdCodec.TryParse(targetIdRaw, out var name, out var view, out var kind))
             {
                 request = default;
                 error = "Invalid capture target id.";
                 return false;
             }
 
-            request = new CaptureTargetRequest(name, view, hostObjectId);
+            request = new CaptureTargetRequest(name, view, kind);
             error = string.Empty;
             return true;
         }

@@ -309,9 +309,9 @@ internal sealed class DocOutputDirEndpoint : IApiEndpoint
         try
         {
             var full = Path.GetFullPath(trimmed);
-            // Trailing separators are removed, so "C:\out\" is stored as "C:\out"; a drive root
-            // like "C:\" becomes "C:".
-            return full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            // A trailing separator is removed, so "C:\out\" is stored as "C:\out"; a drive root
+            // like "C:\" is kept.
+            return Path.TrimEndingDirectorySeparator(full);
         }
         catch (Exception ex)
         {

@@ -73,7 +73,7 @@ namespace RhinoBanana.Services.WebServer.Api
                 }
             }));
 
-            return tcs.Task;
+            return tcs.Task.WaitAsync(token);
         }
 
         private static string GetPlatformName()

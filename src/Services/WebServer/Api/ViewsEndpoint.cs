@@ -88,6 +88,7 @@ internal sealed class ViewsEndpoint : IApiEndpoint
                 if (existing is not null)
                 {
                     ConfigurePreset(existing);
+                    DisplayModeDescription.UpdateDisplayMode(existing);
                     return existing;
                 }
 
@@ -506,7 +507,8 @@ internal sealed class ViewsEndpoint : IApiEndpoint
                     return;
                 }
                 var cropBox = ResolveCropBox(width, height, aspectRatio);
-                tcs.SetResult(EncodeBitmapToPngWithCrop(bitmap, width, height, cropBox));
+                using (bitmap)
+                    tcs.SetResult(EncodeBitmapToPngWithCrop(bitmap, width, height, cropBox));
             }
             catch (Exception error)
             {

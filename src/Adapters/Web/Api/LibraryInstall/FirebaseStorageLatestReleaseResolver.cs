@@ -112,6 +112,10 @@ namespace RhinoBanana.Adapters.Web.Api.LibraryInstall
               reason = ex.Message
             });
         }
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
+        {
+          throw;
+        }
         catch (Exception ex)
         {
           // Errors other than download failures carry no candidate address, so only the message is
@@ -158,6 +162,10 @@ namespace RhinoBanana.Adapters.Web.Api.LibraryInstall
         {
           errors.Add(DescribeCandidateFailure(ex.Uri, ex));
           continue;
+        }
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
+        {
+          throw;
         }
         catch (Exception ex)
         {

@@ -78,7 +78,7 @@ internal sealed class MaterialLibraryManifest
         }
 
         asset = Assets.FirstOrDefault(item =>
-            string.Equals(item.Id, normalizedId, StringComparison.OrdinalIgnoreCase))!;
+            string.Equals(item?.Id, normalizedId, StringComparison.OrdinalIgnoreCase))!;
         if (asset is null)
         {
             error = "Texture not found.";

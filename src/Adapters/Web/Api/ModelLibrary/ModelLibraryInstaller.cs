@@ -57,6 +57,7 @@ internal static class ModelLibraryInstaller
                 // archive leaves the current install as it was.
                 if (!LibraryInstall.LibraryArchiveExtractor.TryExtractArchiveStream(stream, tempRoot, out extractError))
                 {
+                    TryDeleteDirectory(tempRoot);
                     return (false, null, extractError ?? "Unable to extract 3D asset archive.");
                 }
             }
@@ -64,17 +65,20 @@ internal static class ModelLibraryInstaller
             var incomingManifestPath = Path.Combine(tempRoot, ManifestFileName);
             if (!File.Exists(incomingManifestPath))
             {
+                TryDeleteDirectory(tempRoot);
                 return (false, null, "Model manifest is missing from archive.");
             }
 
             if (!ModelLibraryManifest.TryParse(File.ReadAllText(incomingManifestPath, Encoding.UTF8), out var manifest, out var manifestError))
             {
+                TryDeleteDirectory(tempRoot);
                 return (false, null, manifestError ?? "Model manifest is invalid.");
             }
 
             var incomingModelsRoot = Path.Combine(tempRoot, ModelsFolderName);
             if (!Directory.Exists(incomingModelsRoot))
             {
+                TryDeleteDirectory(tempRoot);
                 return (false, null, "Model files folder is missing from archive.");
             }
 

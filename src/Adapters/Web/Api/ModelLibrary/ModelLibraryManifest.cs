@@ -74,7 +74,7 @@ internal sealed class ModelLibraryManifest
         // Ids are compared ignoring case, so "Chair" and "chair" find the same asset; the first
         // match wins when ids repeat.
         asset = Assets.FirstOrDefault(item =>
-            string.Equals(item.Id, normalizedId, StringComparison.OrdinalIgnoreCase));
+            string.Equals(item?.Id, normalizedId, StringComparison.OrdinalIgnoreCase));
         if (asset == null)
         {
             error = "Model asset not found.";

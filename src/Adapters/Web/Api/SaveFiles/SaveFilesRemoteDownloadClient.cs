@@ -79,6 +79,10 @@ namespace RhinoBanana.Adapters.Web.Api.SaveFiles
                     LogRetryAttempt(normalizedRequestId, uri, attempt, delayMs, lastError);
                     await _delayAsync(delayMs, token).ConfigureAwait(false);
                 }
+                catch (OperationCanceledException) when (token.IsCancellationRequested)
+                {
+                    throw;
+                }
                 catch (Exception ex)
                 {
                     // These already carry a sanitized URI and are rethrown unchanged so their

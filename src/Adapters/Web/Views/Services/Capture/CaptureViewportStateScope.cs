@@ -33,15 +33,6 @@ internal sealed class CaptureViewportStateScope : IDisposable
 
     public void Dispose()
     {
-        try
-        {
-            // Restores the modified flag, so a capture does not mark the document as changed.
-            _doc.Modified = _wasModified;
-        }
-        catch
-        {
-        }
-
         // A null original means no projection was applied, so nothing needs restoring.
         if (_originalViewportInfo != null && _viewport != null)
         {
@@ -52,6 +43,16 @@ internal sealed class CaptureViewportStateScope : IDisposable
             catch
             {
             }
+        }
+
+        try
+        {
+            // Restores the modified flag after the projection, so a capture does not mark the
+            // document as changed.
+            _doc.Modified = _wasModified;
+        }
+        catch
+        {
         }
     }
 
