@@ -94,7 +94,6 @@ public class Material : ModelComponent
 public enum InstanceDefinitionLayerStyle
 {
     None = 0,
-    Active = 1,
     Reference = 2,
 }
 
