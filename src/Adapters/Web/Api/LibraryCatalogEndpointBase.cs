@@ -93,9 +93,9 @@ internal abstract class LibraryCatalogEndpointBase<TActionRequest> : ApiEndpoint
         where TManifest : class
     {
         var bucket = (bucketUrl ?? "").Trim();
-        var idToken2 = (idToken ?? "").Trim();
+        var trimmedIdToken = (idToken ?? "").Trim();
         // Credentials are trimmed first, so whitespace-only values count as missing.
-        if (string.IsNullOrWhiteSpace(bucket) || string.IsNullOrWhiteSpace(idToken2))
+        if (string.IsNullOrWhiteSpace(bucket) || string.IsNullOrWhiteSpace(trimmedIdToken))
         {
             return JsonErrorEnvelopeBytes(
                 "missing_credentials",
@@ -110,7 +110,7 @@ internal abstract class LibraryCatalogEndpointBase<TActionRequest> : ApiEndpoint
         var latest = await resolver.DownloadLatestArchiveAsync(
                 assetPrefix,
                 bucket,
-                idToken2,
+                trimmedIdToken,
                 MaxLatestMetadataBytes,
                 archiveMaxBytes,
                 token)

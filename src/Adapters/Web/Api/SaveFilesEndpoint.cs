@@ -11,7 +11,7 @@ namespace RhinoBanana.Adapters.Web.Api
     /// <summary>
     /// HTTP adapter for /api/save-files. Reads the request body, passes along its Authorization
     /// header, and writes an envelope. The actual image-saving logic lives in
-    /// <see cref="SaveFilesService"/> (Adapters.Api.SaveFiles).
+    /// <see cref="SaveFilesService"/> (Adapters.Web.Api.SaveFiles).
     /// </summary>
     internal sealed class SaveFilesEndpoint : ApiEndpointBase
     {

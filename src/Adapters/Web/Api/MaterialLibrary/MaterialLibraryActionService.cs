@@ -487,10 +487,9 @@ internal sealed class MaterialLibraryActionService
             return false;
         }
 
-        // MetersPerUnit gives metres per model unit, despite this variable's name. For millimetres
-        // that is 0.001.
-        var modelUnitsPerMeter = RhinoMath.MetersPerUnit(doc.ModelUnitSystem);
-        if (!IsFinite(modelUnitsPerMeter) || modelUnitsPerMeter <= 0d)
+        // MetersPerUnit gives metres per model unit. For millimetres that is 0.001.
+        var metersPerUnit = RhinoMath.MetersPerUnit(doc.ModelUnitSystem);
+        if (!IsFinite(metersPerUnit) || metersPerUnit <= 0d)
         {
             error = "Document unit scale is invalid.";
             return false;
@@ -498,7 +497,7 @@ internal sealed class MaterialLibraryActionService
 
         // Inverts to model units per metre. Example: a 1x1m texture in millimetres gives 1000 x
         // 1000 and a depth of 1000.
-        var unitsPerMeter = 1d / modelUnitsPerMeter;
+        var unitsPerMeter = 1d / metersPerUnit;
         var width = widthMeters * unitsPerMeter;
         var height = heightMeters * unitsPerMeter;
         // The box depth follows the larger side, so the third-axis projection is not squashed.

@@ -88,7 +88,7 @@ internal sealed class ModelLibraryActionService
                 "Model file is missing on disk.");
         }
 
-        (bool ok, int insertedCount, string? error) insertResult;
+        (bool ok, int insertedCount, string? message) insertResult;
         var rhinoThreadTimer = ModelAssetInsertionLog.StartTimer();
         try
         {
@@ -138,7 +138,7 @@ internal sealed class ModelLibraryActionService
             ModelAssetInsertionLog.DebugElapsed(totalTimer, "Model asset insert request failed (insert)");
             return ApiActionResult<ModelLibraryActionResponse>.Fail(
                 "insert_asset_failed",
-                string.IsNullOrWhiteSpace(insertResult.error) ? "Unable to insert model asset." : insertResult.error!,
+                string.IsNullOrWhiteSpace(insertResult.message) ? "Unable to insert model asset." : insertResult.message!,
                 new { insertedCount = insertResult.insertedCount });
         }
 
@@ -146,7 +146,7 @@ internal sealed class ModelLibraryActionService
         return ApiActionResult<ModelLibraryActionResponse>.Ok(new ModelLibraryActionResponse
         {
             InsertedCount = insertResult.insertedCount,
-            Message = insertResult.error ?? string.Empty
+            Message = insertResult.message ?? string.Empty
         });
     }
 }

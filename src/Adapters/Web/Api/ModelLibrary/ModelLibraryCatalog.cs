@@ -82,7 +82,7 @@ internal static class ModelLibraryCatalog
             }
             // Unlike the insert path, which uses the first entry, this takes the first entry with
             // a non-empty path, so the two can differ.
-            var file = item.Files.FirstOrDefault(item => !string.IsNullOrWhiteSpace(item.Path));
+            var file = item.Files.FirstOrDefault(entry => !string.IsNullOrWhiteSpace(entry.Path));
             if (file == null)
             {
                 continue;
