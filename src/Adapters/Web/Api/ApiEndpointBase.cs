@@ -106,7 +106,7 @@ namespace RhinoBanana.Adapters.Web.Api
                 {
                     Code = string.IsNullOrWhiteSpace(code) ? "request_failed" : code.Trim(),
                     Message = string.IsNullOrWhiteSpace(message) ? "Request failed." : message.Trim(),
-                    Details = details != null ? JsonSerializer.SerializeToElement(details) : (JsonElement?)null
+                    Details = details != null ? JsonSerializer.SerializeToElement(details) : null
                 }
             });
         }
@@ -127,7 +127,7 @@ namespace RhinoBanana.Adapters.Web.Api
                 {
                     Code = string.IsNullOrWhiteSpace(code) ? "request_failed" : code.Trim(),
                     Message = string.IsNullOrWhiteSpace(message) ? "Request failed." : message.Trim(),
-                    Details = details != null ? JsonSerializer.SerializeToElement(details) : (JsonElement?)null
+                    Details = details != null ? JsonSerializer.SerializeToElement(details) : null
                 }
             }));
         }

@@ -133,11 +133,10 @@ internal abstract class LibraryCatalogEndpointBase<TActionRequest> : ApiEndpoint
         // A successful install is assumed to come with a manifest.
         var selectedManifest = install.Manifest!;
         var version = (getPackVersion(selectedManifest) ?? "").Trim();
-        var resolvedVersion = version;
         var assetCount = getAssetCount(selectedManifest);
         // Resolved and manifest versions are currently the same trimmed string, and both are
         // passed.
-        var successPayload = buildSuccessData(resolvedVersion, version, latest.Version, latest.Path, assetCount);
+        var successPayload = buildSuccessData(version, version, latest.Version, latest.Path, assetCount);
         return JsonDataEnvelopeBytes(successPayload);
     }
 

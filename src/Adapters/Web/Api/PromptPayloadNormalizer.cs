@@ -171,8 +171,8 @@ internal static class PromptPayloadNormalizer
 
             // Zero, negative or missing sizes become null. For example, a width of 0 is stored as
             // null, not as 0.
-            double? width = item.Width > 0 ? item.Width : (double?)null;
-            double? height = item.Height > 0 ? item.Height : (double?)null;
+            double? width = item.Width > 0 ? item.Width : null;
+            double? height = item.Height > 0 ? item.Height : null;
 
             normalized.Add(new PromptImagePayload
             {

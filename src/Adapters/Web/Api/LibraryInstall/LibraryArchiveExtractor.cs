@@ -226,8 +226,7 @@ namespace RhinoBanana.Adapters.Web.Api.LibraryInstall
 
     private static string NormalizeEntryPath(string raw)
     {
-      var normalized = (raw ?? string.Empty).Replace('\\', '/').Trim();
-      return normalized;
+      return (raw ?? string.Empty).Replace('\\', '/').Trim();
     }
 
     private static bool IsTarPaxHeader(string entryPath)
