@@ -519,8 +519,8 @@ namespace RhinoBanana.Adapters.Web
 
             var L = (116.0 * fy) - 16.0;
             var a = 500.0 * (fx - fy);
-            var b3 = 200.0 * (fy - fz);
-            return new LabColor(L, a, b3);
+            var bStar = 200.0 * (fy - fz);
+            return new LabColor(L, a, bStar);
         }
 
         private static double SrgbToLinear(double channel)

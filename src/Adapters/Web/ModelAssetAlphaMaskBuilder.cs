@@ -44,13 +44,13 @@ internal static class ModelAssetAlphaMaskBuilder
             {
                 for (var x = 0; x < source.Width; x++)
                 {
-                    var source32 = source[x, y];
+                    var sourcePixel = source[x, y];
                     // Alpha is scaled to 0..1 and multiplied by the factor; A=128 with factor 0.5
                     // gives about 0.25, black for cutoff 0.5.
-                    var alpha = (source32.A / 255.0) * factor;
+                    var alpha = (sourcePixel.A / 255.0) * factor;
                     // Any pixel below full opacity counts, even when scaling and the cutoff turn
                     // it white in the mask.
-                    if (source32.A < 255)
+                    if (sourcePixel.A < 255)
                     {
                         hasAlpha = true;
                     }

@@ -30,11 +30,11 @@ internal static class CaptureTargetRequestParser
             return true;
         }
 
-        var specName = QueryStringParser.TryGet(rawPath, "name", out var nameRaw) ? nameRaw : null;
-        var view2 = InputParser.ParseViewSelection(
+        var viewName = QueryStringParser.TryGet(rawPath, "name", out var nameRaw) ? nameRaw : null;
+        var viewSelection = InputParser.ParseViewSelection(
             QueryStringParser.TryGet(rawPath, "type", out var typeRaw) ? typeRaw : null);
 
-        request = new CaptureTargetRequest(specName, view2, string.Empty);
+        request = new CaptureTargetRequest(viewName, viewSelection, string.Empty);
         error = string.Empty;
         return true;
     }

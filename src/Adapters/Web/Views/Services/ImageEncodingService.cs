@@ -25,9 +25,9 @@ internal sealed class ImageEncodingService
 
     internal byte[] RenderTextPng(string text)
     {
-        var constant = AppConstantsProvider.Current.Internal.ViewsEndpoint.ThumbTextImage;
-        var width = constant.Width;
-        var height = constant.Height;
+        var thumbImage = AppConstantsProvider.Current.Internal.ViewsEndpoint.ThumbTextImage;
+        var width = thumbImage.Width;
+        var height = thumbImage.Height;
         using var image = new Image<Rgba32>(width, height);
         image.Mutate(ctx => ctx.Clear(Color.FromRgb(36, 36, 36)));
         var font = ResolveUiFont(16f, FontStyle.Bold);

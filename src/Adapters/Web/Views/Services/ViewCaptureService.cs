@@ -151,7 +151,7 @@ internal sealed class ViewCaptureService
         CancellationToken token)
     {
         // Document access runs on the host's thread; returns null when valid, otherwise the error
-        // message.
+        // code.
         return RhinoThreadHelper.InvokeOnRhinoThreadAsync(() =>
         {
             var doc = RhinoDoc.ActiveDoc;
@@ -159,9 +159,9 @@ internal sealed class ViewCaptureService
             return CaptureTargetRequestValidator.TryValidate(
                 request,
                 existence,
-                out var errorMessage)
+                out var errorCode)
                 ? null
-                : errorMessage;
+                : errorCode;
         });
     }
 
