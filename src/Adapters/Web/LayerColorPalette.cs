@@ -600,7 +600,7 @@ namespace RhinoBanana.Adapters.Web
         /// </summary>
         private static IReadOnlyList<CssColor> BuildCssColors()
         {
-            var list = new List<CssColor>
+            return new List<CssColor>
             {
                 new("AliceBlue", System.Drawing.Color.FromArgb(240, 248, 255)),
                 new("AntiqueWhite", System.Drawing.Color.FromArgb(250, 235, 215)),
@@ -748,7 +748,6 @@ namespace RhinoBanana.Adapters.Web
                 new("Yellow", System.Drawing.Color.FromArgb(255, 255, 0)),
                 new("YellowGreen", System.Drawing.Color.FromArgb(154, 205, 50))
             };
-            return list;
         }
 
         private readonly record struct LabColor(double L, double A, double B);

@@ -2271,8 +2271,7 @@ internal static class ModelAssetGlbImporter
                 {
                     // Element (row, col) of a*b in column-major layout; a column starts at col*4,
                     // so a._m[k*4 + row] is row 'row' of column k.
-                    var value = a._m[row] * bx + a._m[4 + row] * by + a._m[8 + row] * bz + a._m[12 + row] * bw;
-                    output[col * 4 + row] = value;
+                    output[col * 4 + row] = a._m[row] * bx + a._m[4 + row] * by + a._m[8 + row] * bz + a._m[12 + row] * bw;
                 }
             }
 
@@ -2306,7 +2305,7 @@ internal static class ModelAssetGlbImporter
 
         /// <summary>
         /// Direction transform ignores translation and w. Non-uniform scale gives normals that are
-        /// not perpendicular to the surface; ImportGlb renormalises afterwards.
+        /// not perpendicular to the surface; TryBuildMesh renormalises afterwards.
         /// </summary>
         internal (double X, double Y, double Z) TransformVector(double x, double y, double z)
         {

@@ -79,7 +79,7 @@ internal sealed class ViewDepthCaptureStrategy
 
             // Shaded mode is used for the z-buffer; if it cannot be resolved, the current mode
             // stays.
-            var captureMode = ViewCaptureSupport.ResolveCaptureDisplayMode(DisplayModeDescription.ShadedId); // shaded mode for z-buffer capture
+            var captureMode = ViewCaptureSupport.ResolveCaptureDisplayMode(DisplayModeDescription.ShadedId);
             if (captureMode != null)
                 zBuffer.SetDisplayMode(captureMode.Id);
 

@@ -121,8 +121,8 @@ internal sealed class ViewLayoutBitmapCaptureStrategy : IViewBitmapCaptureStrate
         var pageHeight = pageView.PageHeight.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
         var pageActive = pageView.PageIsActive;
         var activeDetailId = pageView.ActiveDetailId;
-        var activeViewport = ((Rhino.Display.RhinoView)pageView).ActiveViewport;
-        var mainViewport = ((Rhino.Display.RhinoView)pageView).MainViewport;
+        var activeViewport = pageView.ActiveViewport;
+        var mainViewport = pageView.MainViewport;
         var activeName = SafeString(activeViewport?.Name);
         var mainName = SafeString(mainViewport?.Name);
         var activeSize = activeViewport?.Size;
