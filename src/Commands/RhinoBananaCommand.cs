@@ -34,9 +34,9 @@ namespace RhinoBanana.Commands
                 // exception's message is reported, not this one.
                 try
                 {
-                    var (_, ui) = RhinoBananaPlugIn.Instance.GetOrStartWebUiServer();
-                    RhinoBanana.Utils.Browser.Open(ui);
-                    RhinoApp.WriteLine($"RhinoBanana: Web UI opened in browser at {ui}");
+                    var (_, url) = RhinoBananaPlugIn.Instance.GetOrStartWebUiServer();
+                    RhinoBanana.Utils.Browser.Open(url);
+                    RhinoApp.WriteLine($"RhinoBanana: Web UI opened in browser at {url}");
                     return Result.Success;
                 }
                 catch { }

@@ -74,12 +74,12 @@ namespace RhinoBanana.Domain.Models
                 /// missing, so "api/views" becomes "/api/views". A trailing slash is left
                 /// untouched.
                 /// </summary>
-                private static string NormalizePath(string v, string fallback)
+                private static string NormalizePath(string value, string fallback)
                 {
-                    string s = (v ?? string.Empty).Trim();
-                    if (string.IsNullOrWhiteSpace(s)) return fallback;
-                    if (!s.StartsWith("/")) s = "/" + s;
-                    return s;
+                    string path = (value ?? string.Empty).Trim();
+                    if (string.IsNullOrWhiteSpace(path)) return fallback;
+                    if (!path.StartsWith("/")) path = "/" + path;
+                    return path;
                 }
 
                 public string Views { get; set; } = "/api/views";
