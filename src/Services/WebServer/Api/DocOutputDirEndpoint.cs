@@ -112,17 +112,17 @@ internal sealed class DocOutputDirEndpoint : IApiEndpoint
             try
             {
                 var doc = RhinoDoc.ActiveDoc;
-                var lightDir = string.Empty;
+                var storedDir = string.Empty;
                 // With no active document, outputDir and oldOutputDir are both returned empty.
                 if (doc != null)
                     try
                     {
                         var key = RhinoBanana.Adapters.RhinoHost.RhinoHostConstants.DocKeys.OutputDir;
-                        lightDir = doc.Strings.GetValue(key) ?? string.Empty;
+                        storedDir = doc.Strings.GetValue(key) ?? string.Empty;
                     }
                     catch
                     {
-                        lightDir = string.Empty;
+                        storedDir = string.Empty;
                     }
 
                 // Keep the API deterministic: if the stored directory no longer exists
@@ -130,24 +130,24 @@ internal sealed class DocOutputDirEndpoint : IApiEndpoint
                 var oldDir = string.Empty;
                 // A folder that fails Directory.Exists or throws is reported as oldOutputDir with
                 // an empty outputDir; the stored value itself is left unchanged.
-                if (!string.IsNullOrWhiteSpace(lightDir))
+                if (!string.IsNullOrWhiteSpace(storedDir))
                     try
                     {
-                        if (!Directory.Exists(lightDir))
+                        if (!Directory.Exists(storedDir))
                         {
-                            oldDir = lightDir;
-                            lightDir = string.Empty;
+                            oldDir = storedDir;
+                            storedDir = string.Empty;
                         }
                     }
                     catch
                     {
-                        oldDir = lightDir;
-                        lightDir = string.Empty;
+                        oldDir = storedDir;
+                        storedDir = string.Empty;
                     }
 
                 var json = JsonSerializer.Serialize(new
                 {
-                    outputDir = lightDir,
+                    outputDir = storedDir,
                     oldOutputDir = oldDir,
                 });
                 tcs.SetResult(Encoding.UTF8.GetBytes(json));

@@ -208,13 +208,13 @@ namespace RhinoBanana.Services.WebServer.Api
                 throw new FileNotFoundException("Unrecognized file reference (not a URL/data URL/base64 image, and not an existing path): " + Truncate(path, 160));
             }
 
-            string ext2 = ".png";
+            string extension = ".png";
 
             byte[] fileBytes;
 
             if (src.TrimStart().StartsWith("data:", StringComparison.OrdinalIgnoreCase))
             {
-                (fileBytes, ext2) = DecodeDataUrl(src);
+                (fileBytes, extension) = DecodeDataUrl(src);
             }
             else if (src.TrimStart().StartsWith("file://", StringComparison.OrdinalIgnoreCase))
             {
@@ -252,11 +252,11 @@ namespace RhinoBanana.Services.WebServer.Api
 
                 _ = resp.EnsureSuccessStatusCode();
 
-                string? mt = resp.Content.Headers.ContentType?.MediaType;
-                ext2 = MimeToExtension(mt ?? string.Empty) ?? Path.GetExtension(uri.AbsolutePath);
-                if (string.IsNullOrWhiteSpace(ext2))
+                string? mediaType = resp.Content.Headers.ContentType?.MediaType;
+                extension = MimeToExtension(mediaType ?? string.Empty) ?? Path.GetExtension(uri.AbsolutePath);
+                if (string.IsNullOrWhiteSpace(extension))
                 {
-                    ext2 = ".png";
+                    extension = ".png";
                 }
 
                 fileBytes = await resp.Content.ReadAsByteArrayAsync(token).ConfigureAwait(false);
@@ -268,9 +268,9 @@ namespace RhinoBanana.Services.WebServer.Api
                 throw new InvalidOperationException($"Image too large ({fileBytes.Length} bytes).");
             }
 
-            string destPath2 = BuildOutputFilePath(outputDir, ext2, promptTitle, timestamp);
-            await AsyncFile.WriteAllBytesAsync(destPath2, fileBytes, token).ConfigureAwait(false);
-            return destPath2;
+            string outputPath = BuildOutputFilePath(outputDir, extension, promptTitle, timestamp);
+            await AsyncFile.WriteAllBytesAsync(outputPath, fileBytes, token).ConfigureAwait(false);
+            return outputPath;
         }
 
         /// <summary>
@@ -295,11 +295,11 @@ namespace RhinoBanana.Services.WebServer.Api
 
             firstResp.Dispose();
 
-            using var req2 = new HttpRequestMessage(req.Method, req.RequestUri);
-            req2.Headers.TryAddWithoutValidation("Authorization", authHeader);
+            using var retryReq = new HttpRequestMessage(req.Method, req.RequestUri);
+            retryReq.Headers.TryAddWithoutValidation("Authorization", authHeader);
 
             var retryResp = await Http
-                .SendAsync(req2, HttpCompletionOption.ResponseHeadersRead, token)
+                .SendAsync(retryReq, HttpCompletionOption.ResponseHeadersRead, token)
                 .ConfigureAwait(false);
 
             if (retryResp.StatusCode != HttpStatusCode.Unauthorized && retryResp.StatusCode != HttpStatusCode.Forbidden)
@@ -314,12 +314,12 @@ namespace RhinoBanana.Services.WebServer.Api
             {
                 retryResp.Dispose();
 
-                using var req3 = new HttpRequestMessage(req.Method, req.RequestUri);
+                using var firebaseReq = new HttpRequestMessage(req.Method, req.RequestUri);
                 string rawToken = ah.Substring("Bearer ".Length);
-                req3.Headers.TryAddWithoutValidation("Authorization", "Firebase " + rawToken);
+                firebaseReq.Headers.TryAddWithoutValidation("Authorization", "Firebase " + rawToken);
 
                 return await Http
-                    .SendAsync(req3, HttpCompletionOption.ResponseHeadersRead, token)
+                    .SendAsync(firebaseReq, HttpCompletionOption.ResponseHeadersRead, token)
                     .ConfigureAwait(false);
             }
 
