@@ -96,7 +96,7 @@ internal sealed class FileStreamEndpoint : IApiEndpoint
     private static Task<string> GetDocOutputDirAsync()
     {
         var tcs = new TaskCompletionSource<string>();
-        RhinoApp.InvokeOnUiThread((Action)(() =>
+        RhinoApp.InvokeOnUiThread(() =>
         {
             try
             {
@@ -108,7 +108,7 @@ internal sealed class FileStreamEndpoint : IApiEndpoint
             {
                 tcs.SetException(ex);
             }
-        }));
+        });
         return tcs.Task;
     }
 }

@@ -66,7 +66,7 @@ internal sealed class LayerOverridesEndpoint : IApiEndpoint
     private static Task<byte[]> GetLayerOverridesJsonAsync(CancellationToken token)
     {
         var tcs = new TaskCompletionSource<byte[]>();
-        RhinoApp.InvokeOnUiThread((Action)(() =>
+        RhinoApp.InvokeOnUiThread(() =>
         {
             try
             {
@@ -99,7 +99,7 @@ internal sealed class LayerOverridesEndpoint : IApiEndpoint
             {
                 tcs.SetException(ex);
             }
-        }));
+        });
 
         return tcs.Task;
     }
@@ -114,7 +114,7 @@ internal sealed class LayerOverridesEndpoint : IApiEndpoint
         CancellationToken token)
     {
         var tcs = new TaskCompletionSource<byte[]>();
-        RhinoApp.InvokeOnUiThread((Action)(() =>
+        RhinoApp.InvokeOnUiThread(() =>
         {
             try
             {
@@ -160,7 +160,7 @@ internal sealed class LayerOverridesEndpoint : IApiEndpoint
             {
                 tcs.SetException(ex);
             }
-        }));
+        });
 
         return tcs.Task;
     }

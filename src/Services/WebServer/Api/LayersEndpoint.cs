@@ -48,7 +48,7 @@ internal sealed class LayersEndpoint : IApiEndpoint
     private static Task<byte[]> GetLayersJsonAsync(CancellationToken token)
     {
         var tcs = new TaskCompletionSource<byte[]>();
-        RhinoApp.InvokeOnUiThread((Action)(() =>
+        RhinoApp.InvokeOnUiThread(() =>
         {
             try
             {
@@ -119,7 +119,7 @@ internal sealed class LayersEndpoint : IApiEndpoint
             {
                 tcs.SetException(ex);
             }
-        }));
+        });
 
         return tcs.Task;
     }

@@ -59,7 +59,7 @@ internal sealed class OpenFileEndpoint : IApiEndpoint
         var tcs = new TaskCompletionSource<bool>();
         // The file is opened on the UI thread, and any exception is carried back through the task
         // so that its message reaches the client.
-        RhinoApp.InvokeOnUiThread((Action)(() =>
+        RhinoApp.InvokeOnUiThread(() =>
         {
             try
             {
@@ -70,7 +70,7 @@ internal sealed class OpenFileEndpoint : IApiEndpoint
             {
                 tcs.SetException(ex);
             }
-        }));
+        });
 
         try
         {
@@ -181,7 +181,7 @@ internal sealed class OpenFileEndpoint : IApiEndpoint
     private static Task<string> GetDocOutputDirAsync()
     {
         var tcs = new TaskCompletionSource<string>();
-        RhinoApp.InvokeOnUiThread((Action)(() =>
+        RhinoApp.InvokeOnUiThread(() =>
         {
             try
             {
@@ -193,7 +193,7 @@ internal sealed class OpenFileEndpoint : IApiEndpoint
             {
                 tcs.SetException(ex);
             }
-        }));
+        });
         return tcs.Task;
     }
 

@@ -75,7 +75,7 @@ namespace RhinoBanana.Services.WebServer.Api
             string outputDir = string.Empty;
             var uiTcs = new TaskCompletionSource<string>();
 
-            Rhino.RhinoApp.InvokeOnUiThread(new Action(() =>
+            Rhino.RhinoApp.InvokeOnUiThread(() =>
             {
                 try
                 {
@@ -88,7 +88,7 @@ namespace RhinoBanana.Services.WebServer.Api
                 {
                     uiTcs.SetException(ex);
                 }
-            }));
+            });
 
             outputDir = await uiTcs.Task.ConfigureAwait(false);
 

@@ -46,7 +46,7 @@ namespace RhinoBanana.Services.WebServer.Api
         {
             var tcs = new TaskCompletionSource<byte[]>();
 
-            Rhino.RhinoApp.InvokeOnUiThread(new Action(() =>
+            Rhino.RhinoApp.InvokeOnUiThread(() =>
             {
                 try
                 {
@@ -71,7 +71,7 @@ namespace RhinoBanana.Services.WebServer.Api
                 {
                     tcs.SetException(ex);
                 }
-            }));
+            });
 
             return tcs.Task.WaitAsync(token);
         }

@@ -45,7 +45,7 @@ namespace RhinoBanana.Services.WebServer.Api
         {
             var tcs = new TaskCompletionSource<byte[]>();
 
-            RhinoApp.InvokeOnUiThread(new Action(() =>
+            RhinoApp.InvokeOnUiThread(() =>
             {
                 try
                 {
@@ -65,7 +65,7 @@ namespace RhinoBanana.Services.WebServer.Api
                 {
                     tcs.SetException(ex);
                 }
-            }));
+            });
 
             return tcs.Task;
         }
