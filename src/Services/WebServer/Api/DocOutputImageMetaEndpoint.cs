@@ -94,8 +94,8 @@ internal sealed class DocOutputImageMetaEndpoint : IApiEndpoint
         }
 
         var items = new System.Collections.Generic.List<object>();
-        var n = 0;
-        for (var i = 0; i < paths.Length && n < MaxPaths; i++)
+        var count = 0;
+        for (var i = 0; i < paths.Length && count < MaxPaths; i++)
         {
             token.ThrowIfCancellationRequested();
             var raw = paths[i];
@@ -121,9 +121,9 @@ internal sealed class DocOutputImageMetaEndpoint : IApiEndpoint
                 continue;
 
             var ext = Path.GetExtension(full);
-            var ct = ContentTypeProvider.GetContentType(ext);
+            var contentType = ContentTypeProvider.GetContentType(ext);
             // Only extensions mapped to common web image types are identified.
-            if (!ContentTypeProvider.IsCommonWebImage(ct))
+            if (!ContentTypeProvider.IsCommonWebImage(contentType))
                 continue;
 
             var w = 0;
@@ -131,11 +131,11 @@ internal sealed class DocOutputImageMetaEndpoint : IApiEndpoint
             try
             {
                 // Identify reads the header for width and height without decoding pixels.
-                var idm = Image.Identify(full);
-                if (idm != null)
+                var imageInfo = Image.Identify(full);
+                if (imageInfo != null)
                 {
-                    w = idm.Width;
-                    h = idm.Height;
+                    w = imageInfo.Width;
+                    h = imageInfo.Height;
                 }
             }
             catch
@@ -145,7 +145,7 @@ internal sealed class DocOutputImageMetaEndpoint : IApiEndpoint
 
             // A file that exists but can't be identified is still listed with width and height 0.
             items.Add(new {path = full, width = w, height = h});
-            n++;
+            count++;
         }
 
         var okJson = JsonSerializer.Serialize(new {ok = true, items});
@@ -161,8 +161,7 @@ internal sealed class DocOutputImageMetaEndpoint : IApiEndpoint
             {
                 var doc = RhinoDoc.ActiveDoc;
                 var key = RhinoBanana.Adapters.RhinoHost.RhinoHostConstants.DocKeys.OutputDir;
-                var v = doc?.Strings.GetValue(key) ?? string.Empty;
-                tcs.SetResult(v);
+                tcs.SetResult(doc?.Strings.GetValue(key) ?? string.Empty);
             }
             catch (Exception ex)
             {

@@ -85,16 +85,14 @@ internal sealed class DocOutputImagesEndpoint : IApiEndpoint
             // Directory may not be accessible/writable.
         }
 
-        List<(string path, DateTime writeUtc)> filesByNewest;
-        filesByNewest = new List<(string path, DateTime writeUtc)>();
+        var filesByNewest = new List<(string path, DateTime writeUtc)>();
         try
         {
             // Lists only the folder's top level; subfolders aren't searched.
-            foreach (var f in Directory.EnumerateFiles(outputDir))
+            foreach (var path in Directory.EnumerateFiles(outputDir))
             {
                 token.ThrowIfCancellationRequested();
 
-                var path = f;
                 if (string.IsNullOrWhiteSpace(path))
                     continue;
 
@@ -179,8 +177,7 @@ internal sealed class DocOutputImagesEndpoint : IApiEndpoint
             {
                 var doc = RhinoDoc.ActiveDoc;
                 var key = RhinoBanana.Adapters.RhinoHost.RhinoHostConstants.DocKeys.OutputDir;
-                var v = doc?.Strings.GetValue(key) ?? string.Empty;
-                tcs.SetResult(v);
+                tcs.SetResult(doc?.Strings.GetValue(key) ?? string.Empty);
             }
             catch (Exception ex)
             {
@@ -195,9 +192,9 @@ internal sealed class DocOutputImagesEndpoint : IApiEndpoint
     {
         try
         {
-            var idm = Image.Identify(path);
-            if (idm == null) return (0, 0);
-            return (idm.Width, idm.Height);
+            var imageInfo = Image.Identify(path);
+            if (imageInfo == null) return (0, 0);
+            return (imageInfo.Width, imageInfo.Height);
         }
         catch
         {
