@@ -1,7 +1,3 @@
-using Rhino;
-using System.Security.Cryptography;
-using System.Runtime.Serialization.Formatters.Binary;
-
 namespace RhinoBanana.Services;
 
 /// <summary>

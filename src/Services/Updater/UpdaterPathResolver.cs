@@ -54,7 +54,7 @@ namespace RhinoBanana.Services.Updater
             }
 
             packageRoot = GetPackageRootPath(appData, rhinoMajorVersion, packageName);
-            // A null return only means the application data folder could not be resolved;
+            // A null packageRoot only means the application data folder could not be resolved;
             // packageRoot is still filled in when the folder is missing, so callers can report the
             // expected location.
             return Directory.Exists(packageRoot);
