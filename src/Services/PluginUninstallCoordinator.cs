@@ -117,7 +117,7 @@ internal sealed class PluginUninstallCoordinator : IPluginUninstallCoordinator
         if (!TryGetWorkspace(id, out var workspace, out var workspaceError))
             return Failed(workspaceError ?? "Unable to resolve a safe uninstall workspace.");
 
-        var workspaceCreated = false;
+        var workspacePublished = false;
         try
         {
             CreateNewSafeWorkspace(workspace!);
@@ -161,7 +161,7 @@ internal sealed class PluginUninstallCoordinator : IPluginUninstallCoordinator
 
             // Set only once the marker points at this workspace, so the catch below never deletes
             // a workspace that a published marker refers to.
-            workspaceCreated = true;
+            workspacePublished = true;
             // Any pending update request is removed once the uninstall is published.
             UpdaterFileOps.TryDelete(Path.Combine(updaterRoot!, UpdateRequestFileName));
 
@@ -178,7 +178,7 @@ internal sealed class PluginUninstallCoordinator : IPluginUninstallCoordinator
         catch (Exception exception)
         {
             // Before publishing, the partly built workspace is orphaned, so it is removed.
-            if (!workspaceCreated)
+            if (!workspacePublished)
                 TryDeleteWorkspace(workspace!);
             return Failed(exception.Message);
         }
